@@ -185,6 +185,13 @@ namespace QuadeNia.Interop
         }
 
         [Flags]
+        public enum CF_OPERATION_TRANSFER_PLACEHOLDERS_FLAGS : uint
+        {
+            NONE = 0,
+            DISABLE_ON_DEMAND_POPULATION = 2,
+        }
+
+        [Flags]
         public enum CF_PLACEHOLDER_CREATE_FLAGS : uint
         {
             NONE = 0,

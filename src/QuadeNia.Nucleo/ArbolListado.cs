@@ -7,7 +7,7 @@ namespace QuadeNia.Nucleo;
 /// Un fallo del listado del árbol. El código permite tratar de forma distinta
 /// un endpoint que este servidor no ofrece (404) y uno que falló (otro).
 /// </summary>
-public sealed class FuenteArbolException(HttpStatusCode estado, string mensaje) : Exception(mensaje)
+public sealed class FuenteArbolException(HttpStatusCode estado, string? mensaje = null) : Exception(mensaje ?? $"HTTP {(int)estado}")
 {
     public HttpStatusCode Status { get; } = estado;
 }

@@ -197,7 +197,7 @@ public static class Operaciones
         {
             hr = CldApi.CfConvertToPlaceholder(oplock, idPtr,
                 (uint)((docId.ToString().Length + 1) * 2),
-                CF_CONVERT_FLAGS.MARK_IN_SYNC, nint.Zero, nint.Zero);
+                CF_CONVERT_FLAGS.MARK_IN_SYNC, IntPtr.Zero, IntPtr.Zero);
             if (hr != 0)
             {
                 Registro.Error($"CfConvertToPlaceholder {rutaAbsoluta}: hr=0x{hr:x}");
@@ -227,7 +227,7 @@ public static class Operaciones
         try
         {
             var win32 = CldApi.CfGetWin32HandleFromProtectedHandle(oplock);
-            if (win32 == nint.Zero || win32 == new nint(-1))
+            if (win32 == IntPtr.Zero || win32 == (nint)(-1))
             {
                 return false;
             }
@@ -262,7 +262,7 @@ public static class Operaciones
         try
         {
             hr = CldApi.CfSetInSyncState(oplock,
-                enSync ? CF_IN_SYNC_STATE.IN_SYNC : CF_IN_SYNC_STATE.NOT_IN_SYNC, 0, nint.Zero);
+                enSync ? CF_IN_SYNC_STATE.IN_SYNC : CF_IN_SYNC_STATE.NOT_IN_SYNC, 0, IntPtr.Zero);
             if (hr != 0)
             {
                 Registro.Info($"CfSetInSyncState {rutaAbsoluta}: hr=0x{hr:x}");
@@ -308,14 +308,14 @@ public static class Operaciones
             {
                 // Sin placeholders en la respuesta: ya se crearon con CfCreatePlaceholders.
                 Marshal.WriteInt64(pParams, 16, 0);                                   // PlaceholderTotalCount
-                Marshal.WriteIntPtr(pParams, 24, nint.Zero);                          // PlaceholderArray
+                Marshal.WriteIntPtr(pParams, 24, IntPtr.Zero);                          // PlaceholderArray
                 Marshal.WriteInt32(pParams, 32, 0);                                   // PlaceholderCount
                 Marshal.WriteInt32(pParams, 36, 0);                                   // EntriesProcessed
             }
             else if (!esAck)
             {
                 // Resto de los 40 bytes en cero.
-                Marshal.WriteIntPtr(pParams, 16, nint.Zero);
+                Marshal.WriteIntPtr(pParams, 16, IntPtr.Zero);
                 Marshal.WriteInt64(pParams, 24, 0);
                 Marshal.WriteInt64(pParams, 32, 0);
             }

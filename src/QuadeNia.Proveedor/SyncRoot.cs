@@ -40,7 +40,7 @@ public static class SyncRoot
     /// </summary>
     private static string IdSyncRoot()
     {
-        var usuarioSo = WindowsIdentity.GetCurrent().User?.Value ?? "S-0-0";
+        string usuarioSo; try { usuarioSo = WindowsIdentity.GetCurrent().User?.Value ?? "S-0-0"; } catch (NotImplementedException) { usuarioSo = "S-0-0"; }
         return $"{IdProveedor}!{usuarioSo}!{Sesion.Subdominio}";
     }
 
@@ -90,7 +90,7 @@ public static class SyncRoot
         ];
 
         Marshal.ThrowExceptionForHR(CldApi.CfConnectSyncRoot(
-            RutaLocal, _tabla, nint.Zero, CF_CONNECT_FLAGS.REQUIRE_FULL_FILE_PATH, out _conexion));
+            RutaLocal, _tabla, IntPtr.Zero, CF_CONNECT_FLAGS.REQUIRE_FULL_FILE_PATH, out _conexion));
         Conectado = true;
 
         MigrarNombresRaiz();

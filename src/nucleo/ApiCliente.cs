@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
-using QuadeNia.Platform.Windows;
 
 namespace QuadeNia.Nucleo;
 
@@ -12,7 +11,7 @@ namespace QuadeNia.Nucleo;
 public sealed class ApiCliente : IFuenteArbol
 {
     public const string VersionCliente = "1.11.2"; // <Version> del .csproj
-    private static readonly HttpClient Http = new(new Ritmo429Handler(new SocketsHttpHandler())) { Timeout = TimeSpan.FromMinutes(10) };
+    private static readonly HttpClient Http = new(new Ritmo429Handler(new HttpClientHandler())) { Timeout = TimeSpan.FromMinutes(10) };
     // S3: sin Ritmo429, el destino no es nuestro servidor.
     private static readonly HttpClient HttpS3 = new() { Timeout = TimeSpan.FromHours(1) };
     private static readonly HashSet<int> StatusTerminales = new() { 400, 403, 404, 413, 422, 507 };
@@ -27,7 +26,7 @@ public sealed class ApiCliente : IFuenteArbol
             Convert.ToBase64String(Encoding.UTF8.GetBytes($"{Sesion.Correo}:{clave}")));
     }
 
-    private static readonly HttpClient HttpEspera = new(new SocketsHttpHandler()) { Timeout = TimeSpan.FromSeconds(70) };
+    private static readonly HttpClient HttpEspera = new(new HttpClientHandler()) { Timeout = TimeSpan.FromSeconds(70) };
 
     private HttpRequestMessage Req(HttpMethod metodo, string ruta, HttpContent cuerpo = null)
     {
@@ -155,7 +154,7 @@ public sealed class ApiCliente : IFuenteArbol
         var pausa = Compuerta429.PausaHastaUtc - DateTime.UtcNow;
         if (pausa > TimeSpan.Zero) await Task.Delay(pausa, ct);
         using HttpResponseMessage resp = await HttpEspera.SendAsync(Req(HttpMethod.Get, $"api/drive/sync/esperar?desde={desde}"), ct);
-        if (resp.StatusCode == HttpStatusCode.TooManyRequests)
+        if (resp.StatusCode == (HttpStatusCode)429)
         {
             resp.Headers.TryGetValues("Retry-After", out var vs);
             Compuerta429.Registrar429(vs?.FirstOrDefault());
@@ -265,7 +264,7 @@ public sealed class ApiCliente : IFuenteArbol
     /// </remarks>
     public async Task PutDirecto(string url, Dictionary<string, string> headers, string ruta, CancellationToken ct = default)
     {
-        await using var fs = new FileStream(ruta, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 20, useAsync: true);
+        using var fs = new FileStream(ruta, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 20, useAsync: true);
         var body = new StreamContent(fs, 1 << 20);
         body.Headers.ContentLength = fs.Length;
         var req = new HttpRequestMessage(HttpMethod.Put, url) { Content = body };
@@ -346,7 +345,7 @@ public sealed class ApiCliente : IFuenteArbol
 
     // MARK: sync/subir — crear
 
-    public async Task<int?> SubirNuevo(string nombre, int? radicado, byte[] contenido, string mime, CancellationToken ct = default)
+    public async Task<int?> SubirNuevo(string nombre, int? radicado, byte[] contenido, string mime = null, CancellationToken ct = default)
     {
         string destino = radicado is { } r ? $"radicado={r}" : $"carpeta=usuario";
         var body = new ByteArrayContent(contenido);
@@ -371,10 +370,10 @@ public sealed class ApiCliente : IFuenteArbol
     // MARK: renombrar / mover
 
     public Task Renombrar(int documentoId, string nombre, CancellationToken ct = default)
-        => Json<JsonElement>(Req(HttpMethod.Patch, $"api/drive/sync/doc/{documentoId}/renombrar", JsonContent(new { nombre })), ct);
+        => Json<JsonElement>(Req(new HttpMethod("PATCH"), $"api/drive/sync/doc/{documentoId}/renombrar", JsonContent(new { nombre })), ct);
 
     public Task RenombrarCarpeta(int carpetaId, string nombre, CancellationToken ct = default)
-        => Json<JsonElement>(Req(HttpMethod.Patch, $"api/drive/sync/carpeta/{carpetaId}/renombrar", JsonContent(new { nombre })), ct);
+        => Json<JsonElement>(Req(new HttpMethod("PATCH"), $"api/drive/sync/carpeta/{carpetaId}/renombrar", JsonContent(new { nombre })), ct);
 
     public Task MoverCarpeta(int carpetaId, Dictionary<string, object> cuerpo, CancellationToken ct = default)
         => JsonConRechazo(Req(HttpMethod.Post, $"api/drive/sync/carpeta/{carpetaId}/mover", JsonContent(cuerpo)), ct);

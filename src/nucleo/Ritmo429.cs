@@ -159,7 +159,7 @@ namespace QuadeNia.Nucleo
                 try
                 {
                     respuesta = await base.SendAsync(req, ct);
-                    if (respuesta.StatusCode == HttpStatusCode.TooManyRequests)
+                    if (respuesta.StatusCode == (HttpStatusCode)429)
                     {
                         retryAfter = respuesta.Headers.TryGetValues("Retry-After", out var valores) ? valores.FirstOrDefault() : null;
                         espera = Compuerta429.Registrar429(retryAfter);
@@ -174,7 +174,7 @@ namespace QuadeNia.Nucleo
                     Compuerta429.Salir();
                 }
 
-                if (respuesta.StatusCode != HttpStatusCode.TooManyRequests)
+                if (respuesta.StatusCode != (HttpStatusCode)429)
                     return respuesta;
 
                 Compuerta429.Log?.Invoke(

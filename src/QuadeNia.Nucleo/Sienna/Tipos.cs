@@ -60,3 +60,22 @@ public sealed class CarpetaSync
     /// <summary>Las carpetas borradas siguen en la respuesta, marcadas.</summary>
     [JsonPropertyName("eliminado")]   public bool Eliminado { get; set; }
 }
+
+public sealed class DocumentoSync
+{
+    [JsonPropertyName("id")]          public int Id { get; set; }
+    [JsonPropertyName("nombre")]      public string Nombre { get; set; } = "";
+    [JsonPropertyName("tamano")]      public long? Tamano { get; set; }
+    [JsonPropertyName("updatedAt")]   public DateTime ActualizadoEn { get; set; }
+
+    /// <summary>Null si pertenece al caudal personal; si no, el expediente.</summary>
+    [JsonPropertyName("radicado")]    public int? Radicado { get; set; }
+    [JsonPropertyName("carpetaId")]   public int? CarpetaId { get; set; }
+    [JsonPropertyName("seccion")]     public string? Seccion { get; set; }
+    /// <summary>"expediente" o "personal".</summary>
+    [JsonPropertyName("contenedor")]  public string? Contenedor { get; set; }
+    [JsonPropertyName("mimeType")]    public string? MimeType { get; set; }
+    [JsonPropertyName("version")]     public int? Version { get; set; }
+    /// <summary>Los documentos borrados siguen en la respuesta, marcados.</summary>
+    [JsonPropertyName("eliminado")]   public bool Eliminado { get; set; }
+}

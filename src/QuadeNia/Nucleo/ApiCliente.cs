@@ -4,7 +4,7 @@ using System.Net.Http.Json;
 
 namespace QuadeNia.Nucleo;
 
-public sealed class ApiException(HttpStatusCode status, string message) : Exception(message)
+public sealed class ApiException(HttpStatusCode status, string? message = null) : Exception(message ?? $"HTTP {(int)status}")
 {
     public HttpStatusCode Status { get; } = status;
 }

@@ -73,7 +73,7 @@ internal static class Callbacks
         var normalizadoAntiguo = Arbol.RelativoAlRoot(info.NormalizedPath);
         var flags = Marshal.ReadInt32(paramsPtr, 8);
         var puntero = Marshal.ReadIntPtr(paramsPtr, 16);
-        var nuevoNormalizado = puntero != nint.Zero ? Marshal.PtrToStringUni(puntero) ?? "" : "";  // §1.3, 16 bytes en x64
+        var nuevoNormalizado = puntero != IntPtr.Zero ? Marshal.PtrToStringUni(puntero) ?? "" : "";  // §1.3, 16 bytes en x64
         var permitido = (flags & 0x4) != 0;  // CF_CALLBACK_RENAME_FLAG_TARGET_IN_SCOPE
         if (permitido)
         {

@@ -121,7 +121,7 @@ public sealed class Escrituras : IDisposable
                 try { await ProcesarRuta(kv.Key); }
                 // 422 ARCHIVO_RECHAZADO: reintentar el mismo contenido no puede cambiar la respuesta, así que
                 // queda en el log y no se reintenta en bucle. Va antes del catch genérico de ApiException.
-                catch (ApiException ex) when (ex.Status == HttpStatusCode.UnprocessableEntity)
+                catch (ApiException ex) when (ex.Status == (HttpStatusCode)422)
                     { Registro.Error($"escritura {kv.Key}: rechazada por el servidor (422 ARCHIVO_RECHAZADO), no se reintenta"); }
                 catch (ApiException ex) { Registro.Error($"escritura {kv.Key}: HTTP {(int)ex.Status}"); }
                 catch (Exception ex) { Registro.Error($"escritura {kv.Key}: " + ex.Message); }

@@ -34,7 +34,7 @@ public static class ExpedientesLocales
             var sistema = nombreSistema switch
             {
                 "reclamacion" => (Sistema?)Sistema.Reclamacion,
-                "fidel" => Sistema.Fidel,
+                "elvinex" => Sistema.Elvinex,
                 _ => null,
             };
             if (sistema is null || Sesion.HuellaExpedientes(nombreSistema) == huella) continue;
@@ -44,7 +44,7 @@ public static class ExpedientesLocales
             var decision = Espaciador.Decidir(nombreSistema, ahora);
             if (decision.Accion == AccionLista.Aplazar)
                 Aplazar(nombreSistema, decision.Espera, despertadoEn, volverAPedir);
-            if (decision.Accion != AccionLista.Aplicar) continue;
+            if (decision.Accion != AccionLista.PedirYa) continue;
             List<string> locales;
             try
             {

@@ -203,7 +203,7 @@ public sealed class Delta : IDisposable
             bool refrescado = false;
             try
             {
-                await using var fs = new FileStream(abs, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+                using var fs = new FileStream(abs, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
                 fs.Write(bytes);
                 fs.SetLength(bytes.Length);
                 refrescado = true;
@@ -410,7 +410,7 @@ public sealed class Delta : IDisposable
             var rutaAbs = Path.Combine(SyncRoot.RutaLocal, rel);
             if (!Directory.Exists(rutaAbs)) continue;
             var plan = MovimientoCarpeta.PlanLocal(rel, nombre, rutaMadre, Arbol.MismoContenedor);
-            if (plan.Accion == MovimientoCarpeta.Accion.Sin) continue;
+            if (plan.Accion == MovimientoCarpeta.Accion.Nada) continue;
             if (plan.Accion == MovimientoCarpeta.Accion.Mover)
             {
                 // Destino ya ocupado en el disco: se deja donde está.
@@ -473,7 +473,7 @@ public sealed class Delta : IDisposable
             if (!File.Exists(abs) || Arbol.EsZonaVetada(rel) || !Arbol.EsAreaEscribible(rel) || !Arbol.EsAreaEscribible(relCarpeta + "\\x"))
             { devueltas.Add(rel); continue; }
             var plan = MovimientoCarpeta.PlanLocal(rel, Path.GetFileName(rel), relCarpeta, Arbol.MismoContenedor);
-            if (plan.Accion is MovimientoCarpeta.Accion.Sin or MovimientoCarpeta.Accion.Retirar) { devueltas.Add(rel); continue; }
+            if (plan.Accion is MovimientoCarpeta.Accion.Nada or MovimientoCarpeta.Accion.Retirar) { devueltas.Add(rel); continue; }
             if (Escrituras.EdicionEnVuelo(rel) || Escrituras.EnVentanaSupresion(rel))
             { devueltas.Add(rel); continue; }
             if (plan.Accion == MovimientoCarpeta.Accion.Mover)

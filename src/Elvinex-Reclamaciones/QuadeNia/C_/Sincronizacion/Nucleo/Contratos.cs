@@ -78,3 +78,16 @@ public sealed class RespuestaContenidoCompartida
     [JsonPropertyName("documentos")] public List<DocumentoSync> Documentos { get; set; } = new();
     [JsonPropertyName("hayMas")] public bool? HayMas { get; set; }
 }
+
+// Subcarpeta compartida con el usuario.
+public sealed class CompartidaSync
+{
+    [JsonPropertyName("id")] public int Id { get; set; }
+    [JsonPropertyName("nombre")] public string Nombre { get; set; } = "";
+}
+
+public sealed class RespuestaCompartidas
+{
+    [JsonPropertyName("success")] public bool Success { get; set; }
+    [JsonPropertyName("compartidas")] public List<CompartidaSync> Compartidas { get; set; } = new();
+}
