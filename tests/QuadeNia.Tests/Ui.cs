@@ -6,20 +6,31 @@ namespace QuadeNia.Tests;
 /// <summary>Lo que las pruebas de la ventana necesitan: un hilo STA con su bucle y los campos privados.</summary>
 internal static class Ui
 {
-    /// <summary>Corre la prueba en un hilo STA propio y relanza lo que falle dentro.</summary>
-    public static void EnSta(Action prueba)
+    // Un solo hilo STA para toda la interfaz de las pruebas: el contexto de sincronización de WinForms en Mono
+    // queda ligado al primer hilo que lo crea.
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Cola = new();
+
+    static Ui()
     {
-        Exception? fallo = null;
-        var hilo = new Thread(() =>
-        {
-            try { prueba(); }
-            catch (Exception ex) { fallo = ex; }
-        });
+        var hilo = new Thread(() => { foreach (var accion in Cola.GetConsumingEnumerable()) accion(); }) { IsBackground = true };
         hilo.SetApartmentState(ApartmentState.STA);
         hilo.Start();
-        hilo.Join();
-        if (fallo != null) throw new Exception("Fallo en el hilo de la interfaz", fallo);
     }
+
+    /// <summary>Lanza la acción en el hilo de la interfaz; la tarea termina con ella.</summary>
+    public static Task EnStaAsync(Action accion)
+    {
+        var fin = new TaskCompletionSource<bool>();
+        Cola.Add(() =>
+        {
+            try { accion(); fin.SetResult(true); }
+            catch (Exception ex) { fin.SetException(ex); }
+        });
+        return fin.Task;
+    }
+
+    /// <summary>Corre la prueba en el hilo de la interfaz y relanza lo que falle dentro.</summary>
+    public static void EnSta(Action prueba) => EnStaAsync(prueba).GetAwaiter().GetResult();
 
     /// <summary>Bombea mensajes hasta que se cumple la condición o pasa el plazo.</summary>
     public static bool Esperar(Func<bool> condicion, int ms = 5000)

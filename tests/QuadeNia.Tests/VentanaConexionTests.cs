@@ -7,6 +7,8 @@ namespace QuadeNia.Tests;
 /// <summary>El asistente de conexión de verdad, bajo Xvfb.</summary>
 public class VentanaConexionTests
 {
+    public VentanaConexionTests() => Entorno.Preparar();
+
     [Fact]
     public void SinSesion_AbreElPaso1ConDespachoYContinuarDeshabilitado() => Ui.EnSta(() =>
     {
