@@ -80,7 +80,7 @@ public sealed class Escrituras : IDisposable
         Recientes[destino] = DateTime.UtcNow;
     }
 
-    private static string Rel(string abs) => abs.Length > SyncRoot.RutaLocal.Length ? abs[SyncRoot.RutaLocal.Length..].Trim('\\') : "";
+    private static string Rel(string abs) => abs.Length > SyncRoot.RutaLocal.Length ? abs[SyncRoot.RutaLocal.Length..].Replace(Path.DirectorySeparatorChar, '\\').Trim('\\') : "";
     private static bool EsTemporal(string nombre) => nombre.StartsWith("~$") || nombre.StartsWith("~wrd", StringComparison.OrdinalIgnoreCase) || nombre.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase);
 
     private void Registrar(string abs)
@@ -139,7 +139,7 @@ public sealed class Escrituras : IDisposable
         {
             // Carpeta madre aún no listada: se carga del servidor para indexar lo que ya existe allá.
             if (Arbol.CarpetaDeRuta(rel) is null && rutaVieja is null)
-                try { await Arbol.HijosDe(Path.GetDirectoryName(rel) ?? ""); } catch { /* sin red */ }
+                try { await Arbol.HijosDe(Path.GetDirectoryName(rel)?.Replace(Path.DirectorySeparatorChar, '\\') ?? ""); } catch { /* sin red */ }
             await ProcesarCarpeta(rel, rutaVieja);
             return;
         }
@@ -147,7 +147,7 @@ public sealed class Escrituras : IDisposable
         var api = new ApiCliente();
 
         if (Arbol.DocumentoDeRuta(rel) is null && rutaVieja is null)
-            try { await Arbol.HijosDe(Path.GetDirectoryName(rel) ?? ""); } catch { /* sin red */ }
+            try { await Arbol.HijosDe(Path.GetDirectoryName(rel)?.Replace(Path.DirectorySeparatorChar, '\\') ?? ""); } catch { /* sin red */ }
 
         if (rutaVieja is not null && Arbol.DocumentoDeRuta(rel) is null)
         {
@@ -194,8 +194,8 @@ public sealed class Escrituras : IDisposable
         }
         var nombreViejo = Path.GetFileName(vieja);
         var nombreNuevo = Path.GetFileName(nueva);
-        var dirViejo = Path.GetDirectoryName(vieja) ?? "";
-        var dirNuevo = Path.GetDirectoryName(nueva) ?? "";
+        var dirViejo = Path.GetDirectoryName(vieja)?.Replace(Path.DirectorySeparatorChar, '\\') ?? "";
+        var dirNuevo = Path.GetDirectoryName(nueva)?.Replace(Path.DirectorySeparatorChar, '\\') ?? "";
         if (!string.Equals(nombreViejo, nombreNuevo, StringComparison.Ordinal))
         {
             await api.Renombrar(doc.Id, nombreNuevo);
@@ -245,7 +245,7 @@ public sealed class Escrituras : IDisposable
             Program.Avisar("No se pudo subir a ELVINEX360", nombre + ": " + ex.Message);
             return; // NO se convierte en placeholder/`en-sync`: el archivo sigue siendo local nomás.
         }
-        var dir = Path.GetDirectoryName(rel) ?? "";
+        var dir = Path.GetDirectoryName(rel)?.Replace(Path.DirectorySeparatorChar, '\\') ?? "";
         var carpetaId = Arbol.CarpetaDeRuta(dir)?.Id; // null si quedó en la raíz del expediente
         if (carpetaId is not null) await api.Mover(id, carpetaId);
         Operaciones.ConvertirEnPlaceholder(abs, id); // de ahora en más viaja por la API
@@ -284,7 +284,7 @@ public sealed class Escrituras : IDisposable
         var nombre = partes[^1];
         int? radicado = partes[0] == "1. Mis documentos" ? null : Arbol.RadicadoDeNombre(partes[1]);
         if (partes[0] != "1. Mis documentos" && radicado is null) return; // fuera del árbol de contrato
-        var dir = Path.GetDirectoryName(rel) ?? "";
+        var dir = Path.GetDirectoryName(rel)?.Replace(Path.DirectorySeparatorChar, '\\') ?? "";
         var parentId = Arbol.CarpetaDeRuta(dir)?.Id;
         var id = await new ApiCliente().CrearCarpeta(nombre, radicado, parentId);
         if (id is null) { Registro.Error("carpeta " + rel + ": el API no devolvió id (REPORTAR)"); return; }
@@ -304,7 +304,7 @@ public sealed class Escrituras : IDisposable
             Registro.Error($"mover carpeta {rutaVieja} → {rel}: fuera de contrato (sin expediente)");
             return;
         }
-        var madreId = Arbol.CarpetaDeRuta(Path.GetDirectoryName(rel) ?? "")?.Id;
+        var madreId = Arbol.CarpetaDeRuta(Path.GetDirectoryName(rel)?.Replace(Path.DirectorySeparatorChar, '\\') ?? "")?.Id;
         var cambiaNombre = Arbol.Sanear(carpeta.Nombre) != nuevoNombre;
         try
         {

@@ -133,7 +133,7 @@ public sealed class Delta : IDisposable
         var nombre = Arbol.Sanear(doc.Nombre);
         var placeholder = new Hijo(nombre, false, doc.Tamano ?? 0, doc.ActualizadoEn, QuadeNia.Nucleo.Secciones.EsSoloLectura(doc.Seccion ?? "documentos"), doc, null);
         Operaciones.CrearPlaceholdersPropios(carpetaLocal, new List<Hijo> { placeholder });
-        var rel2 = carpetaLocal[SyncRoot.RutaLocal.Length..].Trim(Path.DirectorySeparatorChar);
+        var rel2 = carpetaLocal[SyncRoot.RutaLocal.Length..].Replace(Path.DirectorySeparatorChar, '\\').Trim('\\');
         rel2 = rel2.Length == 0 ? nombre : rel2 + "\\" + nombre;
         Arbol.IndexarDoc(rel2, doc);
         Registro.Info($"Novedad del servidor materializada: {rel2} (doc {doc.Id})");
@@ -346,7 +346,7 @@ public sealed class Delta : IDisposable
             // Renombre por el servidor: se mueve el espejo local al nombre nuevo.
             var rutaVieja = Path.Combine(SyncRoot.RutaLocal, rel);
             if (!Directory.Exists(rutaVieja)) continue;
-            var carpetaPadre = Path.GetDirectoryName(rel);
+            var carpetaPadre = Path.GetDirectoryName(rel)?.Replace(Path.DirectorySeparatorChar, '\\');
             var rutaNueva = carpetaPadre is { Length: > 0 } ? carpetaPadre + "\\" + nombre : nombre;
             try
             {
@@ -381,7 +381,7 @@ public sealed class Delta : IDisposable
         if (Directory.Exists(Path.Combine(padre, nombre))) return;   // ya está en el sitio
         Operaciones.CrearPlaceholdersPropios(padre, new List<Hijo>
             { new(nombre, true, 0, carpeta.ActualizadoEn ?? DateTime.UtcNow, false, null, carpeta) });
-        var rel = padre[SyncRoot.RutaLocal.Length..].Trim(Path.DirectorySeparatorChar);
+        var rel = padre[SyncRoot.RutaLocal.Length..].Replace(Path.DirectorySeparatorChar, '\\').Trim('\\');
         var relNueva = rel.Length == 0 ? nombre : rel + "\\" + nombre;
         Arbol.IndexarCarpeta(relNueva, carpeta);
         Registro.Info($"Subcarpeta nueva del servidor materializada: {relNueva} (carpeta {carpeta.Id})");
@@ -455,7 +455,7 @@ public sealed class Delta : IDisposable
             padre = CarpetaLocalDe(new DocumentoSync { Radicado = r, Seccion = "documentos" });
         else padre = Path.Combine(SyncRoot.RutaLocal, "1. Mis documentos");
         if (padre is null || !Directory.Exists(padre)) return null;
-        return padre[SyncRoot.RutaLocal.Length..].Trim(Path.DirectorySeparatorChar);
+        return padre[SyncRoot.RutaLocal.Length..].Replace(Path.DirectorySeparatorChar, '\\').Trim('\\');
     }
 
     /// <summary>Documentos del delta cuya ruta local ya no coincide con la carpeta del servidor: se mueven
@@ -465,7 +465,7 @@ public sealed class Delta : IDisposable
     {
         var carpetaLocal = CarpetaLocalDe(doc);
         if (carpetaLocal is null || !Directory.Exists(carpetaLocal)) return rutas;
-        var relCarpeta = carpetaLocal[SyncRoot.RutaLocal.Length..].Trim(Path.DirectorySeparatorChar);
+        var relCarpeta = carpetaLocal[SyncRoot.RutaLocal.Length..].Replace(Path.DirectorySeparatorChar, '\\').Trim('\\');
         var devueltas = new List<string>();
         foreach (var rel in rutas)
         {
