@@ -45,6 +45,9 @@ internal static class Entorno
         Preparar();
         Sesion.Guardar(Despacho, correo, clave);
         Program.Conectar().GetAwaiter().GetResult();
+        // La primera reconciliación de expedientes, que el despertador lanza en seguida, termina antes de tocar el árbol.
+        Assert.True(Esperar(() => new[] { Sistema.Elvinex, Sistema.Reclamacion }
+            .Where(s => Directory.Exists(Path.Combine(Raiz, s.NombreCarpeta()))).All(s => Sesion.HuellaExpedientes(s.Slug()) != null)), Log);
     }
 
     public static void Limpiar()
