@@ -57,12 +57,13 @@ public sealed class ParrafoJustificado : Control
         using var tinta = new SolidBrush(Paleta.Blanco(_blancoPct));
         var formato = StringFormat.GenericTypographic;
         List<string[]> lineas = Lineas(g, fuente);
+        float espacio = g.MeasureString("a a", fuente, PointF.Empty, formato).Width - g.MeasureString("aa", fuente, PointF.Empty, formato).Width;
         for (int i = 0; i < lineas.Count; i++)
         {
             string[] palabras = lineas[i];
             float[] anchos = palabras.Select(p => g.MeasureString(p, fuente, PointF.Empty, formato).Width).ToArray();
             bool ultima = i == lineas.Count - 1 || palabras.Length == 1;
-            float hueco = ultima ? g.MeasureString(" ", fuente).Width / 2 : (Width - anchos.Sum()) / (palabras.Length - 1);
+            float hueco = ultima ? espacio : (Width - anchos.Sum()) / (palabras.Length - 1);
             float x = 0, y = i * AltoLinea;
             for (int j = 0; j < palabras.Length; j++)
             {
