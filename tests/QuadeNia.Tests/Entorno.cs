@@ -65,6 +65,8 @@ internal static class Entorno
             campo.SetValue(null, null);
         }
         Arbol.Limpiar();
+        // Los hijos que el proveedor creó él mismo esperan el próximo FETCH de su carpeta: en un proceso nuevo no hay ninguno.
+        ((System.Collections.IDictionary)typeof(Operaciones).GetField("Propios", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
         if (Directory.Exists(Raiz))
         {
             foreach (var f in Directory.EnumerateFiles(Raiz, "*", SearchOption.AllDirectories)) File.SetAttributes(f, FileAttributes.Normal);
