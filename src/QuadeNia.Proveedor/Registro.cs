@@ -18,7 +18,7 @@ public static class Registro
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Ruta)!);
-            File.AppendAllText(Ruta,
+            lock (Ruta) File.AppendAllText(Ruta,
                 $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [{nivel}] {m}{Environment.NewLine}");
         }
         catch
