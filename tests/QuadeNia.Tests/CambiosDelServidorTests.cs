@@ -17,8 +17,7 @@ public class CambiosDelServidorTests : IDisposable
 
     public void Dispose() => Entorno.Limpiar();
 
-    private static string Disco(string rel) => Path.Combine(Entorno.Raiz, rel.Replace('\\', '/'));
-    private static bool Hay(string rel) => File.Exists(Disco(rel)) || Directory.Exists(Disco(rel));
+    private static bool Hay(string rel) => File.Exists(Entorno.Disco(rel)) || Directory.Exists(Entorno.Disco(rel));
     private static void Esperar(Func<bool> condicion, int ms = 15000) => Assert.True(Entorno.Esperar(condicion, ms), Entorno.Log);
     private static System.Text.Json.JsonElement Post(string ruta, object? cuerpo = null) => Entorno.Servidor(HttpMethod.Post, ruta, cuerpo);
     private static void Borrar(string ruta) => Entorno.Servidor(HttpMethod.Delete, ruta);
@@ -56,7 +55,7 @@ public class CambiosDelServidorTests : IDisposable
         Abrir(Documentos + @"\Demanda.txt");
         Abrir(MisDocs + @"\Notas de Ana.txt");
         var reloj = Stopwatch.StartNew();
-        string demanda = File.ReadAllText(Disco(Documentos + @"\Demanda.txt")), notas = File.ReadAllText(Disco(MisDocs + @"\Notas de Ana.txt"));
+        string demanda = File.ReadAllText(Entorno.Disco(Documentos + @"\Demanda.txt")), notas = File.ReadAllText(Entorno.Disco(MisDocs + @"\Notas de Ana.txt"));
 
         // Lo recién hidratado (15 s) o poblado (10 s) es trabajo local en vuelo: su refresco se pospone.
         Entorno.Servidor(HttpMethod.Put, "documentos/1/contenido", new { contenido = "Demanda, versión 2" });
@@ -65,7 +64,7 @@ public class CambiosDelServidorTests : IDisposable
         Esperar(() => Hay(Documentos + @"\Oficio.txt") && Entorno.Log.Contains("refresco pospuesto (trabajo local en vuelo): " + Documentos + @"\Demanda.txt"));
         Borrar("documentos/" + oficio);
         Esperar(() => !Hay(Documentos + @"\Oficio.txt"));
-        Assert.Equal(demanda, File.ReadAllText(Disco(Documentos + @"\Demanda.txt")));
+        Assert.Equal(demanda, File.ReadAllText(Entorno.Disco(Documentos + @"\Demanda.txt")));
 
         // Pasadas esas ventanas, el ciclo siguiente reintenta el refresco pospuesto y mueve lo movido.
         var resto = TimeSpan.FromSeconds(16) - reloj.Elapsed;
@@ -73,7 +72,7 @@ public class CambiosDelServidorTests : IDisposable
         Entorno.Servidor(HttpMethod.Put, "documentos/3/contenido", new { contenido = "Testimonio, versión 2" });
         Post("documentos/2/mover", new { carpetaId = 1 });
         Post("documentos/20/mover", new { radicado = 2024001, seccion = "documentos" });   // cambia de contenedor
-        Esperar(() => File.ReadAllText(Disco(Documentos + @"\Demanda.txt")) == "Demanda, versión 2"
+        Esperar(() => File.ReadAllText(Entorno.Disco(Documentos + @"\Demanda.txt")) == "Demanda, versión 2"
             && Arbol.DocumentoDeRuta(Documentos + @"\Pruebas\Testimonio.txt")?.Version == 2   // sin hidratar (bajo Mono también lo reescribe)
             && Hay(Documentos + @"\Pruebas\Poder.txt") && !Hay(Documentos + @"\Poder.txt")
             && Hay(Documentos + @"\Notas de Ana.txt") && !Hay(MisDocs + @"\Notas de Ana.txt"));
@@ -118,17 +117,17 @@ public class CambiosDelServidorTests : IDisposable
         Esperar(() => Hay(Raiz));
 
         Abrir(Raiz + @"\Plantillas del despacho");
-        File.Delete(Disco(Indice));   // a mano, sin pasar por el proveedor
+        File.Delete(Entorno.Disco(Indice));   // a mano, sin pasar por el proveedor
         Novedad("Dos.txt", Entorno.Beto);
-        Esperar(() => Hay(Indice) && new FileInfo(Disco(Indice)).IsReadOnly);
+        Esperar(() => Hay(Indice) && new FileInfo(Entorno.Disco(Indice)).IsReadOnly);
 
         // Con algo que no puso el Drive, la raíz se queda; sin ello, se va.
-        File.WriteAllText(Disco(Raiz + @"\Mío.txt"), "mío");
+        File.WriteAllText(Entorno.Disco(Raiz + @"\Mío.txt"), "mío");
         Post("compartidas/1/quitar", new { usuario = Entorno.Beto });
         Sondear("Tres.txt");
         Esperar(() => Entorno.Log.Contains("contiene archivos que no puso el Drive"));
         Assert.True(Hay(Indice));
-        File.Delete(Disco(Raiz + @"\Mío.txt"));
+        File.Delete(Entorno.Disco(Raiz + @"\Mío.txt"));
         Sondear("Cuatro.txt");
         Esperar(() => !Hay(Raiz));
     }
@@ -160,7 +159,7 @@ public class CambiosDelServidorTests : IDisposable
         Novedad("Antes.txt");   // su llamada a cambios se lleva el informe de la reconciliación al conectar (y lo que quedara)
         Esperar(() => Hay(MisDocs + @"\Antes.txt"));
         int informes = Entorno.Estado().GetProperty("reconciliados").GetArrayLength();
-        File.WriteAllText(Disco(Banco + @"\Apuntes.txt"), "solo en este equipo");
+        File.WriteAllText(Entorno.Disco(Banco + @"\Apuntes.txt"), "solo en este equipo");
         Post("expedientes", new { radicado = 2024009, nombre = "Nuevo", sistema = "elvinex" });
         Post("expedientes/2024002/renombrar", new { nombre = "Sucesión Pérez" });
         Borrar("expedientes/2024003");

@@ -13,7 +13,6 @@ public class CopiaDeVueltaTests : IDisposable
 
     public void Dispose() => Entorno.Limpiar();
 
-    private static string Disco(string rel) => Path.Combine(Entorno.Raiz, rel.Replace('\\', '/'));
 
     private static IEnumerable<JsonElement> Todos(string tipo) => Entorno.Estado().GetProperty(tipo).EnumerateArray();
 
@@ -34,7 +33,7 @@ public class CopiaDeVueltaTests : IDisposable
         Assert.Equal(0, Entorno.Explorer(rel).Codigo);
         var hidratadas = (System.Collections.IDictionary)typeof(Escrituras).GetField("Hidratadas", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
         hidratadas.Clear();
-        File.WriteAllText(Disco(rel), texto);
+        File.WriteAllText(Entorno.Disco(rel), texto);
     }
 
     [Fact]
@@ -83,13 +82,13 @@ public class CopiaDeVueltaTests : IDisposable
             [Documentos + @"\Pruebas\Nueva prueba.txt"] = ("2024001", "1"),
         };
         foreach (string rel in nuevos.Keys.Concat(new[] { @"1. Mis documentos\~$Nuevo.docx", Documentos + @"\Guardando.tmp" }))
-            File.WriteAllText(Disco(rel), "contenido de " + rel);
+            File.WriteAllText(Entorno.Disco(rel), "contenido de " + rel);
 
         Assert.True(Entorno.Esperar(() => nuevos.Keys.All(r => Arbol.DocumentoDeRuta(r) != null)), Entorno.Log);
         foreach (var kv in nuevos)
         {
             var (rel, (radicado, carpeta)) = (kv.Key, kv.Value);
-            var doc = Documento(Path.GetFileName(Disco(rel)))!.Value;
+            var doc = Documento(Path.GetFileName(Entorno.Disco(rel)))!.Value;
             Assert.Equal(radicado, doc.GetProperty("radicado").ToString() is { Length: > 0 } r ? r : null);
             Assert.Equal(carpeta, doc.GetProperty("carpetaId").ToString() is { Length: > 0 } c ? c : null);
             Assert.Equal("contenido de " + rel, Contenido(doc.GetProperty("id").GetInt32()));
@@ -98,7 +97,7 @@ public class CopiaDeVueltaTests : IDisposable
         Assert.Null(Documento("Guardando.tmp"));
 
         Fallo("POST", "/api/drive/sync/subir/iniciar", 413, "{\"code\":\"DEMASIADO_GRANDE\",\"message\":\"Archivo muy grande\"}");
-        File.WriteAllText(Disco(@"1. Mis documentos\Grande.txt"), "grande");
+        File.WriteAllText(Entorno.Disco(@"1. Mis documentos\Grande.txt"), "grande");
         Assert.True(Entorno.Esperar(() => Entorno.Log.Contains("Aviso: No se pudo subir a ELVINEX360: Grande.txt: Archivo muy grande")), Entorno.Log);
         Assert.Null(Documento("Grande.txt"));
     }
@@ -107,10 +106,12 @@ public class CopiaDeVueltaTests : IDisposable
     public void CarpetaNueva_SeCreaSeRenombraYSeMueveEnElServidorYUn409Avisa()
     {
         Assert.Equal(0, Entorno.Explorer(Documentos + @"\Pruebas").Codigo);
-        Directory.CreateDirectory(Disco(@"1. Mis documentos\Casos"));
-        Directory.CreateDirectory(Disco(Documentos + @"\Pruebas\Peritaje"));
+        Directory.CreateDirectory(Entorno.Disco(@"1. Mis documentos\Casos"));
+        Directory.CreateDirectory(Entorno.Disco(Documentos + @"\Pruebas\Peritaje"));
         JsonElement? Carpeta(string nombre) => Todos("carpetas").Cast<JsonElement?>().FirstOrDefault(c => c!.Value.GetProperty("nombre").GetString() == nombre);
-        Assert.True(Entorno.Esperar(() => Carpeta("Casos") != null && Carpeta("Peritaje") != null), Entorno.Log);
+        // Hasta que el programa las indexa con el id que le dio el servidor, un movimiento no se reconoce como tal.
+        Assert.True(Entorno.Esperar(() => Arbol.CarpetaDeRuta(@"1. Mis documentos\Casos") != null
+            && Arbol.CarpetaDeRuta(Documentos + @"\Pruebas\Peritaje") != null), Entorno.Log);
         Assert.Equal("", Carpeta("Casos")!.Value.GetProperty("parentId").ToString());
         Assert.Equal("1", Carpeta("Peritaje")!.Value.GetProperty("parentId").ToString());
         Assert.Equal("2024001", Carpeta("Peritaje")!.Value.GetProperty("radicado").ToString());
@@ -118,7 +119,8 @@ public class CopiaDeVueltaTests : IDisposable
         Assert.Equal(0, Entorno.Explorer("/move", @"1. Mis documentos\Casos", @"1. Mis documentos\Casos 2025").Codigo);
         Assert.True(Entorno.Esperar(() => Carpeta("Casos 2025") != null), Entorno.Log);
         Assert.Equal(0, Entorno.Explorer("/move", Documentos + @"\Pruebas\Peritaje", Documentos + @"\Peritaje").Codigo);
-        Assert.True(Entorno.Esperar(() => Carpeta("Peritaje")!.Value.GetProperty("parentId").ToString() == ""), Entorno.Log);
+        Assert.True(Entorno.Esperar(() => Carpeta("Peritaje")!.Value.GetProperty("parentId").ToString() == ""
+            && Arbol.CarpetaDeRuta(Documentos + @"\Peritaje") != null), Entorno.Log);
 
         Fallo("POST", "/api/drive/sync/carpeta/", 409, "{\"code\":\"NOMBRE_OCUPADO\",\"message\":\"Ya existe\"}");
         Assert.Equal(0, Entorno.Explorer("/move", Documentos + @"\Peritaje", Documentos + @"\Pruebas\Peritaje").Codigo);

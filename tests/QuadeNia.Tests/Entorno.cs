@@ -26,6 +26,9 @@ internal static class Entorno
     public static string Log => File.Exists(Path.Combine(CarpetaDatos, "quadenia.log")) ? File.ReadAllText(Path.Combine(CarpetaDatos, "quadenia.log")) : "";
     public static string Raiz => SyncRoot.RutaLocal;
 
+    /// <summary>La ruta en el disco de una ruta relativa a la sync root (con \).</summary>
+    public static string Disco(string rel) => Path.Combine(Raiz, rel.Replace('\\', '/'));
+
     /// <summary>Sin conexión ni carpeta, el servidor como en la semilla y la sesión apuntando a él, sin credenciales.</summary>
     public static void Preparar()
     {

@@ -43,7 +43,6 @@ public class ExploradorTests : IDisposable
         Assert.Equal(0, new FileInfo(Path.Combine(Entorno.Raiz, Documentos.Replace('\\', '/'), "Demanda.txt")).Length);
     }
 
-    private static string Disco(string rel) => Path.Combine(Entorno.Raiz, rel.Replace('\\', '/'));
 
     private static System.Text.Json.JsonElement Documento(int id) =>
         Entorno.Estado().GetProperty("documentos").EnumerateArray().Single(d => d.GetProperty("id").GetInt32() == id);
@@ -55,11 +54,11 @@ public class ExploradorTests : IDisposable
         string contenido = Documento(1).GetProperty("contenido").GetString()!;
         Assert.True(codigo == 0, salida);
         Assert.Contains(contenido, salida);
-        Assert.Equal(contenido, File.ReadAllText(Disco(Documentos + @"\Demanda.txt")));
+        Assert.Equal(contenido, File.ReadAllText(Entorno.Disco(Documentos + @"\Demanda.txt")));
 
         string danado = @"2. Procesos judiciales\2024003 Banco del Sur contra Ruiz\1. Documentos\Escrito dañado.pdf";
         Assert.Equal(1, Entorno.Explorer(danado).Codigo);
-        Assert.Equal(0, new FileInfo(Disco(danado)).Length);
+        Assert.Equal(0, new FileInfo(Entorno.Disco(danado)).Length);
     }
 
     [Fact]
@@ -70,11 +69,11 @@ public class ExploradorTests : IDisposable
         {
             var (codigo, salida) = Entorno.Explorer("/delete", rel);
             Assert.True(codigo == 1 && salida.Contains("vetado"), rel + ": " + salida);
-            Assert.True(File.Exists(Disco(rel)) || Directory.Exists(Disco(rel)), rel);
+            Assert.True(File.Exists(Entorno.Disco(rel)) || Directory.Exists(Entorno.Disco(rel)), rel);
         }
         Delta.AutorizarBorrado(Documentos + @"\Pruebas");
         Assert.Equal(0, Entorno.Explorer("/delete", Documentos + @"\Pruebas").Codigo);
-        Assert.False(Directory.Exists(Disco(Documentos + @"\Pruebas")));
+        Assert.False(Directory.Exists(Entorno.Disco(Documentos + @"\Pruebas")));
     }
 
     [Fact]
@@ -85,7 +84,7 @@ public class ExploradorTests : IDisposable
         Assert.Equal(0, Entorno.Explorer("/move", @"1. Mis documentos\Notas de Ana.txt", @"1. Mis documentos\Notas.txt").Codigo);
         Assert.Equal(0, Entorno.Explorer("/move", Documentos + @"\Poder.txt", Documentos + @"\Pruebas\Poder.txt").Codigo);
         Assert.Equal(0, Entorno.Explorer("/move", @"1. Mis documentos\Borradores", @"1. Mis documentos\Borradores viejos").Codigo);
-        Assert.True(File.Exists(Disco(@"1. Mis documentos\Notas.txt")));
+        Assert.True(File.Exists(Entorno.Disco(@"1. Mis documentos\Notas.txt")));
 
         Assert.True(Entorno.Esperar(() => Documento(20).GetProperty("nombre").GetString() == "Notas.txt"
             && Documento(2).GetProperty("carpetaId").ToString() == "1"
@@ -112,7 +111,7 @@ public class ExploradorTests : IDisposable
         {
             var (codigo, salida) = Entorno.Explorer("/move", origen, destino);
             Assert.True(codigo == 1 && salida.Contains("vetado"), $"{origen} → {destino}: {salida}");
-            Assert.True(File.Exists(Disco(origen)) || Directory.Exists(Disco(origen)), origen);
+            Assert.True(File.Exists(Entorno.Disco(origen)) || Directory.Exists(Entorno.Disco(origen)), origen);
         }
     }
 }
