@@ -24,10 +24,10 @@ arrancar_servidor() {
     fi
     if ! (exec 3<>"/dev/tcp/127.0.0.1/$SERVIDOR_PUERTO") 2>/dev/null; then
         rm -f "$SERVIDOR_CERT"
-        dotnet "$RAIZ/stubs/Servidor/bin/Debug/net10.0/Servidor.dll" > "${TMPDIR:-/tmp}/quadenia-servidor.log" 2>&1 &
+        dotnet "$RAIZ/stubs/Servidor/bin/Debug/net10.0/Servidor.dll" > "${TMPDIR:-/tmp}/quadenia-servidor-$SERVIDOR_PUERTO.log" 2>&1 &
         SERVIDOR_PID=$!
         for _ in $(seq 100); do
-            grep -q "Servidor listo" "${TMPDIR:-/tmp}/quadenia-servidor.log" 2>/dev/null && break
+            grep -q "Servidor listo" "${TMPDIR:-/tmp}/quadenia-servidor-$SERVIDOR_PUERTO.log" 2>/dev/null && break
             sleep 0.2
         done
     fi

@@ -8,11 +8,13 @@ namespace Servidor;
 /// <summary>
 /// Estado en memoria: lo sembrado desde datos.json más lo que cambie mientras corre. Todo se
 /// toca con <see cref="Cerrojo"/> tomado. Cada cambio lleva el siguiente número de secuencia.
+/// Con un archivo de estado, arranca de él si existe y lo reescribe en cada cambio.
 /// </summary>
 public sealed class Estado
 {
     public readonly object Cerrojo = new();
     private readonly string _rutaDatos;
+    private readonly string? _rutaEstado;
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     public List<string> Despachos { get; private set; } = [];
@@ -33,9 +35,19 @@ public sealed class Estado
     private int _sigDoc, _sigCarpeta, _sigCompartida, _sigSubida;
     private TaskCompletionSource _senal = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-    public Estado(string rutaDatos)
+    public Estado(string rutaDatos, string? rutaEstado = null)
     {
-        _rutaDatos = rutaDatos;
+        (_rutaDatos, _rutaEstado) = (rutaDatos, rutaEstado);
+        if (File.Exists(rutaEstado))
+        {
+            var g = JsonSerializer.Deserialize<Guardado>(File.ReadAllText(rutaEstado), Json)
+                ?? throw new InvalidOperationException($"{rutaEstado} vacío");
+            var d = g.Datos;
+            (Despachos, Usuarios, Expedientes, Carpetas, Documentos, Compartidas) =
+                (d.Despachos, d.Usuarios, d.Expedientes, d.Carpetas, d.Documentos, d.Compartidas);
+            (Secuencia, _sigDoc, _sigCarpeta, _sigCompartida) = (g.Secuencia, g.SigDoc, g.SigCarpeta, g.SigCompartida);
+            return;
+        }
         Sembrar();
         Secuencia = 1;
     }
@@ -94,7 +106,18 @@ public sealed class Estado
         var vieja = _senal;
         _senal = new(TaskCreationOptions.RunContinuationsAsynchronously);
         vieja.TrySetResult();
+        Guardar();
         return Secuencia;
+    }
+
+    /// <summary>Reescribe el archivo de estado (si hay) entero, por uno temporal.</summary>
+    private void Guardar()
+    {
+        if (_rutaEstado is null) return;
+        var d = new Datos { Despachos = Despachos, Usuarios = Usuarios, Expedientes = Expedientes, Carpetas = Carpetas, Documentos = Documentos, Compartidas = Compartidas };
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_rutaEstado))!);
+        File.WriteAllText(_rutaEstado + ".tmp", JsonSerializer.Serialize(new Guardado(d, Secuencia, _sigDoc, _sigCarpeta, _sigCompartida), Json));
+        File.Move(_rutaEstado + ".tmp", _rutaEstado, true);
     }
 
     /// <summary>Espera larga: responde en cuanto la secuencia pase de <paramref name="desde"/>, o con un latido.</summary>

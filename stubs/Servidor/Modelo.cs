@@ -30,9 +30,9 @@ public abstract class Elemento
     public bool Eliminado { get; set; }
     public DateTime UpdatedAt { get; set; }
     /// <summary>Número de secuencia del último cambio; 0 = sembrado.</summary>
-    [JsonIgnore] public long Seq { get; set; }
+    public long Seq { get; set; }
     /// <summary>Instante del último cambio.</summary>
-    [JsonIgnore] public DateTime Cambiado { get; set; }
+    public DateTime Cambiado { get; set; }
 }
 
 /// <summary>Carpeta de un expediente (radicado, en la sección de documentos) o personal (usuario).</summary>
@@ -58,9 +58,9 @@ public sealed class Documento : Elemento
     public int Version { get; set; } = 1;
     /// <summary>Su contenido no se puede dar: el GET responde 500.</summary>
     public bool Falla { get; set; }
-    /// <summary>Texto del contenido en datos.json; en memoria va en <see cref="Bytes"/>.</summary>
+    /// <summary>Texto del contenido en datos.json; en memoria (y en SERVIDOR_ESTADO) va en <see cref="Bytes"/>.</summary>
     public string? Contenido { get; set; }
-    [JsonIgnore] public byte[] Bytes { get; set; } = [];
+    public byte[] Bytes { get; set; } = [];
 
     [JsonIgnore]
     public string Contenedor => CompartidaId is not null ? "compartida" : Radicado is not null ? "expediente" : "personal";
@@ -85,6 +85,9 @@ public sealed class Datos
     public List<Documento> Documentos { get; set; } = [];
     public List<Compartida> Compartidas { get; set; } = [];
 }
+
+/// <summary>Lo que queda en SERVIDOR_ESTADO entre arranques: los datos como están, la secuencia y los contadores.</summary>
+public sealed record Guardado(Datos Datos, long Secuencia, int SigDoc, int SigCarpeta, int SigCompartida);
 
 /// <summary>Subida directa en curso: iniciar → PUT al almacén → confirmar.</summary>
 public sealed class Subida

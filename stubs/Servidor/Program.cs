@@ -16,7 +16,9 @@ string rutaDatos = Variable("SERVIDOR_DATOS", Path.Combine(carpeta, "datos.json"
 var latido = TimeSpan.FromSeconds(double.Parse(Variable("SERVIDOR_LATIDO_S", "5"), System.Globalization.CultureInfo.InvariantCulture));
 const string Dominio = ".elvinex.test";
 
-var estado = new Estado(rutaDatos);
+string? rutaEstado = Environment.GetEnvironmentVariable("SERVIDOR_ESTADO") is { Length: > 0 } e ? e : null;
+
+var estado = new Estado(rutaDatos, rutaEstado);
 var cert = Certificado.Crear(rutaCert);
 
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });

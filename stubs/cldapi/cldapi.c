@@ -2,12 +2,13 @@
  * Stand-in de cldapi.dll (Cloud Files API de Windows) para Mono en Linux: no es la API real.
  *
  * Hace, sobre el disco de verdad, lo que el filtro de Windows hace detrás del Explorador:
- * los placeholders son carpetas y archivos VACÍOS (deshidratados), y en memoria se recuerda
- * por ruta su tamaño, identidad, si está poblada (carpeta) o hidratado (archivo) y si está
- * sincronizado. El "Explorador" (stubs/bin/explorer.exe) habla con este proceso por un
- * socket Unix, <raíz>.cldapi.sock (o $CLDAPI_SOCKET), y sus pedidos se vuelven callbacks
- * del proveedor (FETCH_PLACEHOLDERS, FETCH_DATA, NOTIFY_DELETE, NOTIFY_RENAME) que se
- * contestan con CfExecute. Diseños de estructuras: los de cfapi.h en 64 bits.
+ * los placeholders son carpetas y archivos VACÍOS (deshidratados), y de cada uno se recuerda
+ * su tamaño, identidad, si está poblada (carpeta) o hidratado (archivo) y si está
+ * sincronizado: en memoria y, como el filtro, en el disco (<raíz>.cldapi.estado), donde otra
+ * conexión a la misma raíz lo vuelve a encontrar. El "Explorador" (stubs/bin/explorer.exe)
+ * habla con este proceso por un socket Unix, <raíz>.cldapi.sock (o $CLDAPI_SOCKET), y sus
+ * pedidos se vuelven callbacks del proveedor (FETCH_PLACEHOLDERS, FETCH_DATA, NOTIFY_DELETE,
+ * NOTIFY_RENAME) que se contestan con CfExecute. Diseños de estructuras: los de cfapi.h en 64 bits.
  * Las cadenas que cruzan son UTF-16; "\" en una ruta se lee como "/".
  */
 #define _GNU_SOURCE
@@ -262,6 +263,69 @@ static int es(const reg *r, const struct stat *st, int64_t nacio)
     return r->ino == st->st_ino && r->dev == st->st_dev && r->nacio == nacio;
 }
 
+/* El estado en el disco, como lo guarda el filtro: <raíz>.cldapi.estado, junto a la raíz (no dentro,
+ * donde tocarlo se vería como un cambio del archivo). Por registro: la cabecera, la ruta bajo la raíz
+ * y la identidad. Otra conexión a la misma raíz, en este proceso o en otro, lo vuelve a leer. */
+typedef struct { int64_t dev, ino, nacio, tam; uint32_t nruta, nident; uint8_t dir, deshidratado, poblado, ensync; } guardado;
+
+static char *ruta_estado(const char *raiz)
+{
+    char *s;
+    if (asprintf(&s, "%s.cldapi.estado", raiz) < 0) abort();
+    return s;
+}
+
+/* Reescribe el estado de la raíz conectada (con el mutex tomado). */
+static void guardar(void)
+{
+    char *ruta, *tmp;
+    FILE *f;
+    if (!actual.clave) return;
+    ruta = ruta_estado(actual.raiz);
+    if (asprintf(&tmp, "%s.tmp", ruta) < 0) abort();
+    f = fopen(tmp, "wb");
+    for (reg *r = regs; f && r; r = r->sig) {
+        const char *rel = bajo(actual.raiz, r->ruta);
+        if (!rel) continue;
+        guardado g = {r->dev, r->ino, r->nacio, r->tam, strlen(rel), r->nident, r->dir, r->deshidratado, r->poblado, r->ensync};
+        fwrite(&g, sizeof g, 1, f); fwrite(rel, 1, g.nruta, f); fwrite(r->ident, 1, g.nident, f);
+    }
+    if (f && fclose(f) == 0) rename(tmp, ruta); else unlink(tmp);
+    free(ruta); free(tmp);
+}
+
+/* Lee el estado guardado de `raiz` (con el mutex tomado): cada registro cuyo archivo sigue ahí. */
+static void cargar(const char *raiz)
+{
+    char *ruta = ruta_estado(raiz), *rel;
+    FILE *f = fopen(ruta, "rb");
+    guardado g;
+    struct stat st;
+    free(ruta);
+    while (f && fread(&g, sizeof g, 1, f) == 1) {
+        reg *r = calloc(1, sizeof *r);
+        rel = calloc(1, g.nruta + 1);
+        r->ident = g.nident ? malloc(g.nident) : NULL; r->nident = g.nident;
+        if (fread(rel, 1, g.nruta, f) != g.nruta || fread(r->ident, 1, g.nident, f) != g.nident) {
+            free(rel); soltar_reg(r);
+            break;
+        }
+        r->ruta = *rel ? unir(raiz, rel) : strdup(raiz);
+        free(rel);
+        r->dev = g.dev; r->ino = g.ino; r->tam = g.tam;
+        r->dir = g.dir; r->deshidratado = g.deshidratado; r->poblado = g.poblado; r->ensync = g.ensync;
+        if (mirar(r->ruta, &st, &r->nacio) != 0 || !es(r, &st, g.nacio)) { soltar_reg(r); continue; }
+        r->atime = st.st_atim; r->mtime = st.st_mtim;
+        r->sig = regs; regs = r;
+    }
+    if (f) fclose(f);
+}
+
+static void olvidar_todo(void)
+{
+    while (regs) { reg *r = regs; regs = r->sig; soltar_reg(r); }
+}
+
 /* El registro de una ruta que existe. Si se movió por fuera (el mismo archivo, y en su ruta vieja
  * ya no está) se lo reencuentra; si alguien llenó un archivo deshidratado, ya está hidratado. */
 static reg *buscar(const char *ruta)
@@ -277,9 +341,10 @@ static reg *buscar(const char *ruta)
         for (reg *x = regs; x && !r; x = x->sig)
             if (es(x, &st, nacio) && (mirar(x->ruta, &sv, &nv) != 0 || !es(x, &sv, nv))) {
                 free(x->ruta); x->ruta = strdup(ruta); r = x;
+                guardar();
             }
     }
-    if (r && !r->dir && r->deshidratado && st.st_size > 0) r->deshidratado = 0, r->tam = st.st_size;
+    if (r && !r->dir && r->deshidratado && st.st_size > 0) r->deshidratado = 0, r->tam = st.st_size, guardar();
     return r;
 }
 
@@ -361,6 +426,7 @@ static HRESULT crear(const char *base, CF_PLACEHOLDER_CREATE_INFO *arr, uint32_t
         if (e->Result) hr = e->Result;
         free(ruta);
     }
+    if (*hechas) guardar();
     return hr;
 }
 
@@ -386,7 +452,13 @@ EXPORTA HRESULT CfConnectSyncRoot(const uint16_t *ruta16, const CF_CALLBACK_REGI
         actual.contexto = contexto;
         for (; tabla && tabla->Type != 0xFFFFFFFFu; tabla++)
             if (tabla->Type < TIPOS) actual.tabla[tabla->Type] = tabla->Callback;
-        registrar(ruta, 1)->poblado = 0;   /* la raíz empieza sin poblar */
+        cargar(ruta);
+        if (!buscar(ruta)) {   /* una raíz nueva (o borrada y vuelta a crear) empieza sin poblar y sin nada de antes */
+            olvidar_todo();
+            reg *r = registrar(ruta, 1);
+            r->poblado = 0;
+            guardar();
+        }
         /* El canal del Explorador: <raíz>.cldapi.sock o $CLDAPI_SOCKET. */
         if (getenv("CLDAPI_SOCKET")) sock = strdup(getenv("CLDAPI_SOCKET"));
         else if (asprintf(&sock, "%s.cldapi.sock", ruta) < 0) abort();
@@ -409,6 +481,7 @@ EXPORTA HRESULT CfDisconnectSyncRoot(int64_t clave)
     pthread_mutex_lock(&mu);
     if (!clave || actual.clave != clave) { pthread_mutex_unlock(&mu); return HR_NO_HALLADO; }
     actual.clave = 0;
+    olvidar_todo();   /* lo que queda está en el disco */
     for (pend *p = pends; p; p = p->sig)   /* los pedidos en curso fallan */
         if (p->conexion == clave && !p->hecho) p->hecho = 1, p->estado = -1;
     pthread_cond_broadcast(&cv);
@@ -467,7 +540,7 @@ EXPORTA HRESULT CfExecute(const CF_OPERATION_INFO *op, void *params)
             struct timespec t[2] = {r->atime, r->mtime};   /* hidratar no es modificar */
             struct stat st;
             utimensat(AT_FDCWD, p->ruta, t, 0);
-            if (estado == 0 && stat(p->ruta, &st) == 0) r->deshidratado = 0, r->tam = st.st_size;
+            if (estado == 0 && stat(p->ruta, &st) == 0) r->deshidratado = 0, r->tam = st.st_size, guardar();
         }
     } else if (op->Type == TRANSFER_PLACEHOLDERS) {
         CF_PLACEHOLDER_CREATE_INFO *arr = leerp(params, 24);
@@ -475,7 +548,7 @@ EXPORTA HRESULT CfExecute(const CF_OPERATION_INFO *op, void *params)
         if (estado == 0 && arr && cuantos) crear(p->ruta, arr, cuantos, &hechas);
         memcpy((char *)params + 36, &hechas, 4);   /* EntriesProcessed */
         reg *r = buscar(p->ruta);
-        if (r && estado == 0 && (flags & 0x2)) r->poblado = 1;   /* DISABLE_ON_DEMAND_POPULATION */
+        if (r && estado == 0 && (flags & 0x2)) r->poblado = 1, guardar();   /* DISABLE_ON_DEMAND_POPULATION */
     }
     if (p) {
         p->hecho = 1; p->estado = estado;
@@ -581,6 +654,7 @@ EXPORTA HRESULT CfConvertToPlaceholder(intptr_t h, const void *ident, uint32_t n
     r->ensync = flags & 0x1;                      /* MARK_IN_SYNC */
     r->poblado = !r->dir || !(flags & 0x4);       /* ENABLE_ON_DEMAND_POPULATION */
     poner_ident(r, ident, n);
+    guardar();
     pthread_mutex_unlock(&mu);
     return 0;
 }
@@ -592,7 +666,9 @@ EXPORTA HRESULT CfSetInSyncState(intptr_t h, uint32_t estado, uint32_t flags, in
     (void)flags; (void)usn;
     if (!m || fstat(m->fd, &st) != 0) return HR_ARGUMENTO;
     pthread_mutex_lock(&mu);
-    registrar(m->ruta, S_ISDIR(st.st_mode))->ensync = estado == 1;
+    reg *r = registrar(m->ruta, S_ISDIR(st.st_mode));
+    r->ensync = estado == 1;
+    guardar();
     pthread_mutex_unlock(&mu);
     return 0;
 }
@@ -760,7 +836,7 @@ EXPORTA int cldapi_explorador(const char *orden, const char *a, const char *b, F
         else if (nftw(ruta, quitar, 16, FTW_DEPTH | FTW_PHYS) != 0)
             fprintf(out, "error: no se pudo borrar %s: %s\n", ruta, strerror(errno));
         else {
-            pthread_mutex_lock(&mu); reubicar(ruta, NULL); pthread_mutex_unlock(&mu);
+            pthread_mutex_lock(&mu); reubicar(ruta, NULL); guardar(); pthread_mutex_unlock(&mu);
             fprintf(out, "borrado\n");
             res = 0;
         }
@@ -781,7 +857,7 @@ EXPORTA int cldapi_explorador(const char *orden, const char *a, const char *b, F
         if (e) fprintf(out, "vetado\n");
         else if (rename(ruta, dst) != 0) fprintf(out, "error: no se pudo mover %s: %s\n", ruta, strerror(errno));
         else {
-            pthread_mutex_lock(&mu); reubicar(ruta, dst); pthread_mutex_unlock(&mu);
+            pthread_mutex_lock(&mu); reubicar(ruta, dst); guardar(); pthread_mutex_unlock(&mu);
             fprintf(out, "movido\n");
             res = 0;
         }

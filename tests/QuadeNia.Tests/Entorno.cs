@@ -53,7 +53,8 @@ internal static class Entorno
             .Where(s => Directory.Exists(Path.Combine(Raiz, s.NombreCarpeta()))).All(s => Sesion.HuellaExpedientes(s.Slug()) != null)), Log);
     }
 
-    public static void Limpiar()
+    /// <summary>Lo que queda tras Program.Salir en un proceso nuevo; sin <paramref name="conCarpeta"/>, también sin la sync root.</summary>
+    public static void Limpiar(bool conCarpeta = false)
     {
         // Lo que hace Program.Salir, sin Application.Exit: su WM_QUIT se quedaría en la cola de la interfaz.
         if (SyncRoot.Conectado)
@@ -70,7 +71,7 @@ internal static class Entorno
         Arbol.Limpiar();
         // Los hijos que el proveedor creó él mismo esperan el próximo FETCH de su carpeta: en un proceso nuevo no hay ninguno.
         ((System.Collections.IDictionary)typeof(Operaciones).GetField("Propios", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
-        if (Directory.Exists(Raiz))
+        if (!conCarpeta && Directory.Exists(Raiz))
         {
             foreach (var f in Directory.EnumerateFiles(Raiz, "*", SearchOption.AllDirectories)) File.SetAttributes(f, FileAttributes.Normal);
             Directory.Delete(Raiz, true);

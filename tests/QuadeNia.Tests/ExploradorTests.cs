@@ -62,6 +62,18 @@ public class ExploradorTests : IDisposable
     }
 
     [Fact]
+    public void TrasSalirYVolverAConectar_UnPlaceholderSinAbrirSeHidrata()
+    {
+        Abrir(Documentos);
+        Entorno.Limpiar(conCarpeta: true);
+        Program.Conectar().GetAwaiter().GetResult();
+
+        var (codigo, salida) = Entorno.Explorer(Documentos + @"\Poder.txt");
+        Assert.True(codigo == 0, salida);
+        Assert.Equal(Documento(2).GetProperty("contenido").GetString(), File.ReadAllText(Entorno.Disco(Documentos + @"\Poder.txt")));
+    }
+
+    [Fact]
     public void Borrar_SeVetaSalvoQueElProgramaLoAutorice()
     {
         Abrir(Documentos);
