@@ -42,12 +42,11 @@ public sealed class Estado
         {
             var g = JsonSerializer.Deserialize<Guardado>(File.ReadAllText(rutaEstado), Json)
                 ?? throw new InvalidOperationException($"{rutaEstado} vacío");
-            var d = g.Datos;
-            (Despachos, Usuarios, Expedientes, Carpetas, Documentos, Compartidas) =
-                (d.Despachos, d.Usuarios, d.Expedientes, d.Carpetas, d.Documentos, d.Compartidas);
-            (Secuencia, _sigDoc, _sigCarpeta, _sigCompartida) = (g.Secuencia, g.SigDoc, g.SigCarpeta, g.SigCompartida);
+            Poner(g.Datos);
+            Secuencia = g.Secuencia;
             return;
         }
+        if (rutaEstado is not null) Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(rutaEstado))!);
         Sembrar();
         Secuencia = 1;
     }
@@ -84,13 +83,19 @@ public sealed class Estado
             if (x.CompartidaId is not null) x.Ruta ??= "";
         }
         foreach (var c in d.Compartidas) c.Usuarios = c.Usuarios.Select(u => u.ToLowerInvariant()).ToList();
+        Poner(d);
+        Subidas.Clear(); Confirmadas.Clear(); Reconciliados.Clear(); Fallos.Clear();
+        UltimoReconciliado = null;
+    }
+
+    /// <summary>Los datos en uso; cada contador de ids sigue del mayor (nada se quita de las listas).</summary>
+    private void Poner(Datos d)
+    {
         (Despachos, Usuarios, Expedientes, Carpetas, Documentos, Compartidas) =
             (d.Despachos, d.Usuarios, d.Expedientes, d.Carpetas, d.Documentos, d.Compartidas);
         _sigDoc = Documentos.Select(x => x.Id).DefaultIfEmpty(0).Max();
         _sigCarpeta = Carpetas.Select(x => x.Id).DefaultIfEmpty(0).Max();
         _sigCompartida = Compartidas.Select(x => x.Id).DefaultIfEmpty(0).Max();
-        Subidas.Clear(); Confirmadas.Clear(); Reconciliados.Clear(); Fallos.Clear();
-        UltimoReconciliado = null;
     }
 
     // MARK: registro de cambios
@@ -115,8 +120,7 @@ public sealed class Estado
     {
         if (_rutaEstado is null) return;
         var d = new Datos { Despachos = Despachos, Usuarios = Usuarios, Expedientes = Expedientes, Carpetas = Carpetas, Documentos = Documentos, Compartidas = Compartidas };
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_rutaEstado))!);
-        File.WriteAllText(_rutaEstado + ".tmp", JsonSerializer.Serialize(new Guardado(d, Secuencia, _sigDoc, _sigCarpeta, _sigCompartida), Json));
+        File.WriteAllText(_rutaEstado + ".tmp", JsonSerializer.Serialize(new Guardado(d, Secuencia), Json));
         File.Move(_rutaEstado + ".tmp", _rutaEstado, true);
     }
 

@@ -86,8 +86,8 @@ public sealed class Datos
     public List<Compartida> Compartidas { get; set; } = [];
 }
 
-/// <summary>Lo que queda en SERVIDOR_ESTADO entre arranques: los datos como están, la secuencia y los contadores.</summary>
-public sealed record Guardado(Datos Datos, long Secuencia, int SigDoc, int SigCarpeta, int SigCompartida);
+/// <summary>Lo que queda en SERVIDOR_ESTADO entre arranques: los datos como están y la secuencia.</summary>
+public sealed record Guardado(Datos Datos, long Secuencia);
 
 /// <summary>Subida directa en curso: iniciar → PUT al almacén → confirmar.</summary>
 public sealed class Subida
