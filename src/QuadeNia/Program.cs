@@ -88,11 +88,10 @@ public static class Program
         Terminar();
     }
 
-    /// <summary>Desconecta y sale; la carpeta y la sesión quedan para el próximo arranque.</summary>
+    /// <summary>Sale sin des-registrar (Windows corta la conexión al terminar el proceso); la carpeta y la sesión quedan para el próximo arranque.</summary>
     internal static void Salir()
     {
         Autoarranque.Quitar();
-        SyncRoot.Desconectar();
         Terminar();
     }
 

@@ -100,7 +100,7 @@ public class ConexionTests : IDisposable
     }
 
     [Fact]
-    public void SegundoArranque_VaDirectoALaBandejaYSalirDesconecta()
+    public void SegundoArranque_VaDirectoALaBandejaYSalirDejaLaRaizRegistrada()
     {
         var (main, bandeja) = ArrancarConSesion();
         Assert.True(SyncRoot.Conectado);
@@ -109,8 +109,7 @@ public class ConexionTests : IDisposable
 
         bandeja.Post(_ => Program.Salir(), null);
         Assert.True(main.Wait(10000));
-        Assert.False(SyncRoot.Conectado);
-        Assert.Empty(StorageProviderSyncRootManager.GetCurrentSyncRoots());
+        Assert.NotEmpty(StorageProviderSyncRootManager.GetCurrentSyncRoots());
         Assert.Null(EntradaRun());
         Assert.True(Directory.Exists(Path.Combine(Entorno.Raiz, "1. Mis documentos")));
         Assert.True(Sesion.Configurada);

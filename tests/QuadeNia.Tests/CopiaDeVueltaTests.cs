@@ -71,6 +71,21 @@ public class CopiaDeVueltaTests : IDisposable
     }
 
     [Fact]
+    public void TrasSalirYVolverAConectar_UnaEdicionEnUnaSubcarpetaVaASuDocumento()
+    {
+        const string calendario = @"1. Mis documentos\Borradores\2024\Calendario.txt";
+        Assert.Equal(0, Entorno.Explorer(calendario).Codigo);
+        Entorno.Limpiar(conCarpeta: true);
+        Program.Conectar().GetAwaiter().GetResult();
+        int documentos = Todos("documentos").Count();
+
+        string texto = Contenido(22) + "\nUna línea más.";
+        Editar(calendario, texto);
+        Assert.True(Entorno.Esperar(() => Contenido(22) == texto), Entorno.Log);
+        Assert.Equal(documentos, Todos("documentos").Count());
+    }
+
+    [Fact]
     public void ArchivoNuevo_SeSubeASuSitioSinTemporalesYUnRechazoAvisa()
     {
         foreach (string carpeta in new[] { @"1. Mis documentos\Borradores", Documentos + @"\Pruebas" }) Assert.Equal(0, Entorno.Explorer(carpeta).Codigo);

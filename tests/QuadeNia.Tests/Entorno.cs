@@ -56,7 +56,7 @@ internal static class Entorno
     /// <summary>Lo que queda tras Program.Salir en un proceso nuevo; sin <paramref name="conCarpeta"/>, también sin la sync root.</summary>
     public static void Limpiar(bool conCarpeta = false)
     {
-        // Lo que hace Program.Salir, sin Application.Exit: su WM_QUIT se quedaría en la cola de la interfaz.
+        // Program.Salir y el fin de su proceso (que corta la conexión), sin Application.Exit: su WM_QUIT se quedaría en la cola de la interfaz.
         if (SyncRoot.Conectado)
         {
             Autoarranque.Quitar();

@@ -191,6 +191,13 @@ public static class Arbol
         .Any(k => relativo.Equals(k, StringComparison.OrdinalIgnoreCase)
                || relativo.StartsWith(k + "\\", StringComparison.OrdinalIgnoreCase));
 
+    /// <summary>De otro arranque el índice está vacío: lista las carpetas del camino desde arriba hasta que la ruta queda indexada.</summary>
+    public static async Task IndexarCamino(string relativo)
+    {
+        for (int i = relativo.IndexOf('\\'); i > 0 && DocumentoDeRuta(relativo) is null && CarpetaDeRuta(relativo) is null; i = relativo.IndexOf('\\', i + 1))
+            await HijosDe(relativo[..i]);
+    }
+
     /// <summary>Hijos de la carpeta con la ruta relativa dada (vacía = raíz).</summary>
     public static async Task<List<Hijo>> HijosDe(string relativo)
     {

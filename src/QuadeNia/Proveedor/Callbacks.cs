@@ -40,9 +40,7 @@ internal static class Callbacks
             try
             {
                 var relativo = Arbol.RelativoAlRoot(info.NormalizedPath);
-                // De otro arranque: su carpeta ya poblada no se vuelve a pedir; listar el camino desde arriba la indexa.
-                for (int i = relativo.IndexOf('\\'); i > 0 && Arbol.DocumentoDeRuta(relativo) is null; i = relativo.IndexOf('\\', i + 1))
-                    await Arbol.HijosDe(relativo[..i]);
+                await Arbol.IndexarCamino(relativo); // de otro arranque: su carpeta ya poblada no se vuelve a pedir
                 var documento = Arbol.DocumentoDeRuta(relativo) ?? throw new InvalidOperationException("ruta sin documento");
                 Registro.Info($"FETCH_DATA '{relativo}' (doc {documento.Id})");
                 Escrituras.MarcarHidratacion(relativo);
