@@ -64,13 +64,15 @@ public class ExploradorTests : IDisposable
     [Fact]
     public void TrasSalirYVolverAConectar_UnPlaceholderSinAbrirSeHidrata()
     {
-        Abrir(Documentos);
+        Abrir(Documentos + @"\Pruebas");
         Entorno.Limpiar(conCarpeta: true);
         Program.Conectar().GetAwaiter().GetResult();
 
         var (codigo, salida) = Entorno.Explorer(Documentos + @"\Poder.txt");
         Assert.True(codigo == 0, salida);
         Assert.Equal(Documento(2).GetProperty("contenido").GetString(), File.ReadAllText(Entorno.Disco(Documentos + @"\Poder.txt")));
+        // Una subcarpeta sin poblar: su madre, ya poblada, no se vuelve a pedir.
+        Assert.Equal(new[] { "f Foto del lote.txt" }, Abrir(Documentos + @"\Pruebas\Fotografías"));
     }
 
     [Fact]

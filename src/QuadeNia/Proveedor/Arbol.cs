@@ -191,13 +191,6 @@ public static class Arbol
         .Any(k => relativo.Equals(k, StringComparison.OrdinalIgnoreCase)
                || relativo.StartsWith(k + "\\", StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>De otro arranque el índice está vacío: lista las carpetas del camino desde arriba hasta que la ruta queda indexada.</summary>
-    public static async Task IndexarCamino(string relativo)
-    {
-        for (int i = relativo.IndexOf('\\'); i > 0 && DocumentoDeRuta(relativo) is null && CarpetaDeRuta(relativo) is null; i = relativo.IndexOf('\\', i + 1))
-            await HijosDe(relativo[..i]);
-    }
-
     /// <summary>Hijos de la carpeta con la ruta relativa dada (vacía = raíz).</summary>
     public static async Task<List<Hijo>> HijosDe(string relativo)
     {
@@ -225,7 +218,7 @@ public static class Arbol
         if (partes[0] == NomMisDocs)
         {
             var datos = await MisDocs(api);
-            return await ContenedorDeDocs(relativo, datos, null, partes.Length == 1 ? null : CarpetaDeRuta(relativo)?.Id);
+            return await ContenedorDeDocs(relativo, datos, null, partes.Length == 1 ? null : (await CarpetaIndexada(relativo))?.Id);
         }
         if (partes[0] == NomCompartidas) // compartidas
         {
@@ -260,7 +253,7 @@ public static class Arbol
             string? seccion = (datos.Secciones ?? []).FirstOrDefault(c =>
                 Secciones.NombreCarpeta(c).Equals(partes[2], StringComparison.OrdinalIgnoreCase));
             if (seccion is null) return [];
-            return await ContenedorDeDocs(relativo, datos, seccion, partes.Length == 3 ? null : CarpetaDeRuta(relativo)?.Id);
+            return await ContenedorDeDocs(relativo, datos, seccion, partes.Length == 3 ? null : (await CarpetaIndexada(relativo))?.Id);
         }
         return [];
     }
@@ -312,6 +305,13 @@ public static class Arbol
     {
         await Listado.EsperarListadoEnCurso(EsperaListado);
         return await Listado.Personales(api);
+    }
+
+    /// <summary>La carpeta del servidor con esa ruta. De otro arranque el índice está vacío: se lista su madre, ya poblada, para indexarla.</summary>
+    private static async Task<CarpetaSync?> CarpetaIndexada(string relativo)
+    {
+        if (CarpetaDeRuta(relativo) is null) await HijosDe(relativo[..relativo.LastIndexOf('\\')]);
+        return CarpetaDeRuta(relativo);
     }
 
     private static Hijo CarpetaFija(string nombre, bool soloLectura = false) =>

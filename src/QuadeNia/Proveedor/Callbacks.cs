@@ -40,7 +40,8 @@ internal static class Callbacks
             try
             {
                 var relativo = Arbol.RelativoAlRoot(info.NormalizedPath);
-                await Arbol.IndexarCamino(relativo); // de otro arranque: su carpeta ya poblada no se vuelve a pedir
+                if (Arbol.DocumentoDeRuta(relativo) is null) // de otro arranque: su carpeta ya poblada no se vuelve a pedir
+                    await Arbol.HijosDe(relativo[..relativo.LastIndexOf('\\')]);
                 var documento = Arbol.DocumentoDeRuta(relativo) ?? throw new InvalidOperationException("ruta sin documento");
                 Registro.Info($"FETCH_DATA '{relativo}' (doc {documento.Id})");
                 Escrituras.MarcarHidratacion(relativo);

@@ -139,7 +139,7 @@ public sealed class Escrituras : IDisposable
         {
             // Carpeta madre aún no listada: se carga del servidor para indexar lo que ya existe allá.
             if (Arbol.CarpetaDeRuta(rel) is null && rutaVieja is null)
-                try { await Arbol.IndexarCamino(rel); } catch { /* sin red */ }
+                try { await Arbol.HijosDe(Path.GetDirectoryName(rel)?.Replace(Path.DirectorySeparatorChar, '\\') ?? ""); } catch { /* sin red */ }
             await ProcesarCarpeta(rel, rutaVieja);
             return;
         }
@@ -147,7 +147,7 @@ public sealed class Escrituras : IDisposable
         var api = new ApiCliente();
 
         if (Arbol.DocumentoDeRuta(rel) is null && rutaVieja is null)
-            try { await Arbol.IndexarCamino(rel); } catch { /* sin red */ }
+            try { await Arbol.HijosDe(Path.GetDirectoryName(rel)?.Replace(Path.DirectorySeparatorChar, '\\') ?? ""); } catch { /* sin red */ }
 
         if (rutaVieja is not null && Arbol.DocumentoDeRuta(rel) is null)
         {
