@@ -32,6 +32,8 @@ public sealed class ArbolListado
     private RespuestaDocumentos? _personales;
     private readonly object _cerrojo = new();
     private Task? _enCurso;
+    // Sube con cada Limpiar: un recorrido empezado antes no vuelve a llenar la copia vaciada.
+    private int _generacion;
 
     /// <summary>
     /// Sí si la última sincronización recorrió el árbol entero. Un listado a medias no se usa:
@@ -60,6 +62,7 @@ public sealed class ArbolListado
     {
         lock (_cerrojo)
         {
+            _generacion++;
             _expedientes.Clear();
             _personales = null;
             _enCurso = null;
@@ -123,6 +126,8 @@ public sealed class ArbolListado
     private async Task Recorrer(IFuenteArbol fuente, CancellationToken ct)
     {
         UltimoError = null;
+        Completo = false;
+        int generacion = _generacion;
         var mapa = new Dictionary<int, RespuestaDocumentos>();
         var personales = new RespuestaDocumentos { Success = true, Carpetas = [], Documentos = [] };
         RaizListado? raiz = null;
@@ -207,6 +212,7 @@ public sealed class ArbolListado
 
         lock (_cerrojo)
         {
+            if (generacion != _generacion) return;
             _expedientes.Clear();
             foreach (var (radicado, resp) in mapa) _expedientes[radicado] = resp;
             _personales = personales;

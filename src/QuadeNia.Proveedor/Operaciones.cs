@@ -42,7 +42,8 @@ public static class Operaciones
         var hijosAListar = hijos.Where(h => !propios.Contains(h.Nombre)).ToList();
         if (exito && hijosAListar.Count > 0)
         {
-            CrearPlaceholders(carpetaAbsoluta, hijosAListar);
+            // Si alguno no se pudo crear, la carpeta no queda poblada: el próximo FETCH lo vuelve a intentar.
+            exito = CrearPlaceholders(carpetaAbsoluta, hijosAListar);
         }
         ResponderVacio(in cb, CF_OPERATION_TYPE.TRANSFER_PLACEHOLDERS, exito, STATUS_UNSUCCESSFUL);
     }
@@ -80,7 +81,8 @@ public static class Operaciones
             : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     }
 
-    public static void CrearPlaceholders(string carpetaAbsoluta,
+    /// <summary>False si algún hijo no se pudo crear (que ya existiera no cuenta).</summary>
+    public static bool CrearPlaceholders(string carpetaAbsoluta,
         List<Hijo> hijos)
     {
         var infos = hijos.Select(h =>
@@ -129,6 +131,7 @@ public static class Operaciones
             {
                 Registro.Error($"CfCreatePlaceholders {carpetaAbsoluta}: hr=0x{hr:x} hechas={processed}");
             }
+            return hr == 0 || hr == unchecked((int)0x800700B7);
         }
         finally
         {

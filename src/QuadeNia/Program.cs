@@ -78,12 +78,13 @@ public static class Program
 
     internal static void AbrirCarpeta() => Process.Start("explorer.exe", SyncRoot.RutaLocal);
 
-    /// <summary>Desconecta, borra la carpeta local y la sesión, y sale.</summary>
+    /// <summary>Desconecta, borra la carpeta local y la sesión, y sale; si la sesión no se pudo borrar, lo avisa y sigue.</summary>
     internal static void CerrarSesion()
     {
         Autoarranque.Quitar();
         SyncRoot.DesconectarYBorrar();
-        Sesion.Borrar();
+        try { Sesion.Borrar(); }
+        catch (Exception ex) { Avisar("No se pudo cerrar la sesión", ex.Message); return; }
         Arbol.Limpiar();
         Terminar();
     }

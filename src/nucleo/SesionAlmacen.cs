@@ -75,17 +75,12 @@ namespace QuadeNia.Nucleo
 
         public void Borrar()
         {
+            // Como un cambio obligatorio: la sesión solo se olvida si el archivo deja de estar.
             lock (_candado)
             {
+                ArchivoSesion.Borrar(_ruta);
                 _actual = new DatosSesion();
                 _pendiente = false;
-                try
-                {
-                    ArchivoSesion.Borrar(_ruta);
-                }
-                catch
-                {
-                }
             }
         }
 

@@ -21,6 +21,9 @@ public static class Api
 
     private static Usuario U(HttpContext c) => (Usuario)c.Items["usuario"]!;
 
+    /// <summary>Un expediente sin secciones sale sin la lista, como los que el cliente lleva a "documentos".</summary>
+    private static List<string>? Secciones(Expediente x) => x.Secciones.Count > 0 ? x.Secciones.ToList() : null;
+
     public static async Task<byte[]> Leer(HttpRequest r)
     {
         using var ms = new MemoryStream();
@@ -59,7 +62,7 @@ public static class Api
                 var x = e.ExpedienteVisible(U(c), radicado);
                 return Results.Ok(new
                 {
-                    success = true, radicado = x.Radicado, nombre = x.Nombre, sistema = x.Sistema, secciones = x.Secciones,
+                    success = true, radicado = x.Radicado, nombre = x.Nombre, sistema = x.Sistema, secciones = Secciones(x),
                     carpetas = e.Carpetas.Where(k => !k.Eliminado && k.Radicado == radicado).Select(e.ASync).ToList(),
                     documentos = e.Documentos.Where(d => !d.Eliminado && d.CompartidaId is null && d.Radicado == radicado).Select(e.ASync).ToList(),
                 });
@@ -424,7 +427,7 @@ public static class Api
         {
             success = true, version = 1,
             raiz = new { sistemas = Estado.SistemasDe(u), compartidas = e.CompartidasDe(u).Select(x => new CompartidaSync(x.Id, x.Nombre)).ToList() },
-            expedientes = pagina.Select(x => new ExpedienteListado(x.Radicado, x.Nombre, x.Sistema, x.Secciones.ToList())).ToList(),
+            expedientes = pagina.Select(x => new ExpedienteListado(x.Radicado, x.Nombre, x.Sistema, Secciones(x))).ToList(),
             carpetas = carpetas.Select(e.ASync).ToList(),
             totalDocumentos = total,
             documentos = docs.Select(e.ASync).ToList(),

@@ -306,7 +306,7 @@ public sealed class Estado
         {
             var e = ExpedienteDe(r) ?? throw new Rechazo(404, "EXPEDIENTE_NO_ENCONTRADO", $"No existe el expediente {r}");
             seccion ??= "documentos";
-            if (!e.Secciones.Contains(seccion)) throw new Rechazo(400, "SECCION_INVALIDA", $"El expediente {r} no tiene la sección {seccion}");
+            if (e.Secciones.Count > 0 && !e.Secciones.Contains(seccion)) throw new Rechazo(400, "SECCION_INVALIDA", $"El expediente {r} no tiene la sección {seccion}");
             (d.Radicado, d.Usuario, d.CarpetaId, d.Seccion) = (r, null, null, seccion);
         }
         else if (usuario is not null)

@@ -136,4 +136,4 @@ public sealed record CompartidaSync(int Id, string Nombre);
 
 public sealed record ExpedienteSync(int Radicado, string Nombre, string Sistema);
 
-public sealed record ExpedienteListado(int Radicado, string Nombre, string Sistema, List<string> Secciones);
+public sealed record ExpedienteListado(int Radicado, string Nombre, string Sistema, List<string>? Secciones);

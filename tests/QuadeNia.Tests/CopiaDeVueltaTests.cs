@@ -108,6 +108,9 @@ public class CopiaDeVueltaTests : IDisposable
             Assert.Equal(carpeta, doc.GetProperty("carpetaId").ToString() is { Length: > 0 } c ? c : null);
             Assert.Equal("contenido de " + rel, Contenido(doc.GetProperty("id").GetInt32()));
         }
+        // A medio subir, uno de una subcarpeta está en la raíz de su contenedor: Delta no lo trae allí.
+        Thread.Sleep(1000);
+        Assert.DoesNotContain("Novedad del servidor materializada", Entorno.Log);
         Assert.Null(Documento("~$Nuevo.docx"));
         Assert.Null(Documento("Guardando.tmp"));
 

@@ -65,7 +65,9 @@ public class ExploradorTests : IDisposable
     public void TrasSalirYVolverAConectar_UnPlaceholderSinAbrirSeHidrata()
     {
         Abrir(Documentos + @"\Pruebas");
+        Abrir(@"1. Mis documentos\Borradores");
         Entorno.Limpiar(conCarpeta: true);
+        Entorno.Servidor(HttpMethod.Delete, "carpetas/11"); // "2024", borrada en la web mientras el programa no corría
         Program.Conectar().GetAwaiter().GetResult();
 
         var (codigo, salida) = Entorno.Explorer(Documentos + @"\Poder.txt");
@@ -73,6 +75,34 @@ public class ExploradorTests : IDisposable
         Assert.Equal(Documento(2).GetProperty("contenido").GetString(), File.ReadAllText(Entorno.Disco(Documentos + @"\Poder.txt")));
         // Una subcarpeta sin poblar: su madre, ya poblada, no se vuelve a pedir.
         Assert.Equal(new[] { "f Foto del lote.txt" }, Abrir(Documentos + @"\Pruebas\Fotografías"));
+        // Una que el servidor ya no tiene no muestra lo de la raíz de su contenedor.
+        Assert.Empty(Abrir(@"1. Mis documentos\Borradores\2024"));
+    }
+
+    [Fact]
+    public void UnHijoQueNoSePuedeCrear_DejaLaCarpetaSinPoblarHastaQueSePueda()
+    {
+        // Un nombre más largo de lo que admite el disco: su placeholder no se puede crear.
+        int id = Entorno.Servidor(HttpMethod.Post, "documentos", new { nombre = new string('x', 300) + ".txt", contenido = "x", carpetaId = 10 })
+            .GetProperty("documento").GetProperty("id").GetInt32();
+        Assert.True(Entorno.Esperar(() => Entorno.Log.Contains("Delta: 1 docs")), Entorno.Log);
+        var (codigo, salida) = Entorno.Explorer(@"1. Mis documentos\Borradores");
+        Assert.True(codigo == 1, salida);
+
+        Entorno.Servidor(HttpMethod.Post, $"documentos/{id}/renombrar", new { nombre = "Corto.txt" });
+        Assert.True(Entorno.Esperar(() => Entorno.Explorer(@"1. Mis documentos\Borradores").Salida.Contains("f Corto.txt")), Entorno.Log);
+    }
+
+    [Fact]
+    public void UnExpedienteSinListaDeSecciones_MuestraSusDocumentos()
+    {
+        const string sinSecciones = @"2. Procesos judiciales\2024009 Sin secciones";
+        Entorno.Servidor(HttpMethod.Post, "expedientes", new { radicado = 2024009, nombre = "Sin secciones", secciones = new string[0] });
+        Entorno.Servidor(HttpMethod.Post, "documentos", new { nombre = "Oficio.txt", contenido = "hola", radicado = 2024009 });
+        Abrir("2. Procesos judiciales");
+        Assert.True(Entorno.Esperar(() => Directory.Exists(Entorno.Disco(sinSecciones))), Entorno.Log);
+        Assert.Equal(new[] { "d 1. Documentos" }, Abrir(sinSecciones));
+        Assert.Equal(new[] { "f Oficio.txt" }, Abrir(sinSecciones + @"\1. Documentos"));
     }
 
     [Fact]

@@ -42,6 +42,9 @@ public sealed class CampoTexto : Control
             };
 
         Caja.TextChanged += (_, _) => _marcador.Visible = Caja.TextLength == 0;
+        // El borde resaltado sigue al foco de la caja.
+        Caja.GotFocus += (_, _) => Invalidate();
+        Caja.LostFocus += (_, _) => Invalidate();
         Controls.Add(_marcador);
         if (_sufijo != null) Controls.Add(_sufijo);
         Controls.Add(Caja);

@@ -218,7 +218,9 @@ public static class Arbol
         if (partes[0] == NomMisDocs)
         {
             var datos = await MisDocs(api);
-            return await ContenedorDeDocs(relativo, datos, null, partes.Length == 1 ? null : (await CarpetaIndexada(relativo))?.Id);
+            if (partes.Length == 1) return await ContenedorDeDocs(relativo, datos, null, null);
+            // Una carpeta que el servidor ya no tiene no lista nada: sin su id caería a la raíz.
+            return await CarpetaIndexada(relativo) is { } carpeta ? await ContenedorDeDocs(relativo, datos, null, carpeta.Id) : [];
         }
         if (partes[0] == NomCompartidas) // compartidas
         {
@@ -250,10 +252,11 @@ public static class Arbol
             if (partes.Length == 2)
                 return (datos.Secciones ?? ["documentos"])
                     .Select(c => CarpetaFija(Secciones.NombreCarpeta(c), Secciones.EsSoloLectura(c))).ToList();
-            string? seccion = (datos.Secciones ?? []).FirstOrDefault(c =>
+            string? seccion = (datos.Secciones ?? ["documentos"]).FirstOrDefault(c =>
                 Secciones.NombreCarpeta(c).Equals(partes[2], StringComparison.OrdinalIgnoreCase));
             if (seccion is null) return [];
-            return await ContenedorDeDocs(relativo, datos, seccion, partes.Length == 3 ? null : (await CarpetaIndexada(relativo))?.Id);
+            if (partes.Length == 3) return await ContenedorDeDocs(relativo, datos, seccion, null);
+            return await CarpetaIndexada(relativo) is { } carpeta ? await ContenedorDeDocs(relativo, datos, seccion, carpeta.Id) : [];
         }
         return [];
     }

@@ -46,6 +46,11 @@ public sealed class Escrituras : IDisposable
     }
     internal static Escrituras? Actual;
 
+    // Nombres de archivos nuevos a medio subir: hasta moverlos a su carpeta el servidor los tiene en la raíz del
+    // contenedor, y Delta no los trae allí como novedad.
+    private static readonly ConcurrentDictionary<string, byte> NuevosEnSubida = new(StringComparer.OrdinalIgnoreCase);
+    public static bool SubiendoNuevo(string nombre) => NuevosEnSubida.ContainsKey(nombre);
+
     private readonly FileSystemWatcher _watcher;
     private readonly ConcurrentDictionary<string, DateTime> _pendientes = new(StringComparer.OrdinalIgnoreCase); // relativo → último evento
     private readonly ConcurrentDictionary<string, string> _renombres = new(StringComparer.OrdinalIgnoreCase);    // relativo nuevo → relativo viejo (Rename/Move)
@@ -180,7 +185,10 @@ public sealed class Escrituras : IDisposable
             Operaciones.MarcarEnSync(abs, true); Registro.Info($"Edición subida: {rel} (doc {existente.Id}, {tamanoEd} bytes)");
             return;
         }
-        await SubirArchivoNuevo(api, rel, abs);
+        var nombreNuevo = rel.Split('\\')[^1];
+        NuevosEnSubida[nombreNuevo] = 1;
+        try { await SubirArchivoNuevo(api, rel, abs); }
+        finally { NuevosEnSubida.TryRemove(nombreNuevo, out _); }
     }
 
     /// <summary>Renombrado/mudanza de un archivo existente → renombrar (solo si cambia el nombre) + mover
@@ -247,7 +255,10 @@ public sealed class Escrituras : IDisposable
         }
         var dir = Path.GetDirectoryName(rel)?.Replace(Path.DirectorySeparatorChar, '\\') ?? "";
         var carpetaId = Arbol.CarpetaDeRuta(dir)?.Id; // null si quedó en la raíz del expediente
-        if (carpetaId is not null) await api.Mover(id, carpetaId);
+        if (carpetaId is not null)
+            try { await api.Mover(id, carpetaId); }
+            catch (Exception ex) // el doc ya existe en el servidor: se indexa donde quedó, para no subirlo otra vez
+            { Registro.Error($"subir {rel}: no se movió a la carpeta {carpetaId}: {ex.Message}"); carpetaId = null; }
         Operaciones.ConvertirEnPlaceholder(abs, id); // de ahora en más viaja por la API
         Arbol.IndexarDoc(rel, new() { Id = id, Nombre = nombre, Tamano = tamano, ActualizadoEn = DateTime.UtcNow, Radicado = radicado, CarpetaId = carpetaId,
                                       Seccion = radicado is null ? null : "documentos" });

@@ -21,7 +21,7 @@ public sealed class Delta : IDisposable
     internal static void AutorizarBorrado(string relativo) => PermisosBorrado[relativo] = 1;
     internal static void RetirarAutorizacionBorrado(string relativo) => PermisosBorrado.TryRemove(relativo, out _);
 
-    /// <summary>Refrescos diferidos del servidor (el archivo estaba en uso o con trabajo local en vuelo)
+    /// <summary>Refrescos y borrados diferidos del servidor (el archivo estaba en uso o con trabajo local en vuelo)
     /// que se reintentan al siguiente ciclo.</summary>
     private static readonly ConcurrentDictionary<int, DocumentoSync> RefrescosPendientes = new();
     private const int MaxRefrescosPendientes = 200;
@@ -116,9 +116,9 @@ public sealed class Delta : IDisposable
             {
                 var abs = Path.Combine(SyncRoot.RutaLocal, rel);
                 PermisosBorrado[rel] = 1;
-                try { if (File.Exists(abs)) File.Delete(abs); }
-                catch (Exception ex) { Registro.Error("tombstone " + rel + ": " + ex.Message); }
-                finally { PermisosBorrado.TryRemove(rel, out _); Arbol.OlvidarDoc(rel); }
+                try { if (File.Exists(abs)) File.Delete(abs); Arbol.OlvidarDoc(rel); }
+                catch (Exception ex) { Registro.Error("tombstone " + rel + ": " + ex.Message); Posponer(doc, rel); } // se reintenta al siguiente ciclo
+                finally { PermisosBorrado.TryRemove(rel, out _); }
             }
             return;
         }
@@ -131,6 +131,7 @@ public sealed class Delta : IDisposable
         var carpetaLocal = CarpetaLocalDe(doc);
         if (carpetaLocal is null || !Directory.Exists(carpetaLocal)) return;
         var nombre = Arbol.Sanear(doc.Nombre);
+        if (Escrituras.SubiendoNuevo(nombre)) return; // alta propia a medio subir: su sitio lo indexa Escrituras
         var placeholder = new Hijo(nombre, false, doc.Tamano ?? 0, doc.ActualizadoEn, QuadeNia.Nucleo.Secciones.EsSoloLectura(doc.Seccion ?? "documentos"), doc, null);
         Operaciones.CrearPlaceholdersPropios(carpetaLocal, new List<Hijo> { placeholder });
         var rel2 = carpetaLocal[SyncRoot.RutaLocal.Length..].Replace(Path.DirectorySeparatorChar, '\\').Trim('\\');
@@ -229,14 +230,15 @@ public sealed class Delta : IDisposable
         catch (Exception ex) { Registro.Error("refresco " + ruta + ": " + ex.Message); return false; }
     }
 
-    /// <summary>Reintenta los refrescos diferidos; los que siguen bloqueados vuelven a quedar pendientes.</summary>
+    /// <summary>Reintenta los refrescos y borrados diferidos; los que siguen bloqueados vuelven a quedar pendientes.</summary>
     private static async Task ReintentarRefrescos()
     {
         foreach (var pendiente in RefrescosPendientes.ToArray())
         {
             if (!RefrescosPendientes.TryRemove(pendiente.Key, out var doc)) continue;
             var rutas = RutasLocalesDe(doc.Id).ToArray();
-            if (rutas.Length > 0) await RefrescarConocido(doc, rutas);
+            if (doc.Eliminado) await AplicarDocumento(doc);
+            else if (rutas.Length > 0) await RefrescarConocido(doc, rutas);
         }
     }
 

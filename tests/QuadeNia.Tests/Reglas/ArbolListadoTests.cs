@@ -15,7 +15,7 @@ public class ArbolListadoTests
         {
             Cursores.Add(cursor);
             var r = _cola.Dequeue();
-            return r is Exception e ? throw e : Task.FromResult((RespuestaListado)r);
+            return r is Exception e ? throw e : r as Task<RespuestaListado> ?? Task.FromResult((RespuestaListado)r);
         }
 
         public Task<RespuestaDocumentos> DocumentosDeExpediente(int radicado, CancellationToken ct = default) => throw new InvalidOperationException();
@@ -80,6 +80,29 @@ public class ArbolListadoTests
         Assert.False(l2.ListadoNoDisponible || l2.Completo);
         Assert.Same(tarde, l2.UltimoError);
         Assert.Equal(1, l2.LlamadasDelUltimoListado);
+    }
+
+    [Fact]
+    public async Task TrasUnRecorridoCompleto_UnoFallidoNoQuedaComoCompleto()
+    {
+        var l = new ArbolListado();
+        Assert.True(await l.Sincronizar(new Fuente(P1(), P2())));
+        Assert.False(await l.Sincronizar(new Fuente(P1(), Http(InternalServerError))));
+        Assert.False(l.Completo);
+        Assert.False(await l.Sincronizar(new Fuente(Http(NotFound))));
+        Assert.True(l.ListadoNoDisponible && !l.Completo);
+    }
+
+    [Fact]
+    public async Task Limpiar_DuranteUnRecorridoNoDejaQueLoVuelvaALlenar()
+    {
+        var l = new ArbolListado();
+        var pagina = new TaskCompletionSource<RespuestaListado>();
+        var sincronizando = l.Sincronizar(new Fuente(pagina.Task));
+        l.Limpiar();
+        pagina.SetResult(P2());
+        Assert.False(await sincronizando);
+        Assert.Equal((0, 0, null), (l.Expedientes, l.Documentos, l.CursorCambios));
     }
 
     [Fact]
