@@ -163,8 +163,9 @@ public class CambiosDelServidorTests : IDisposable
         Post("expedientes", new { radicado = 2024009, nombre = "Nuevo", sistema = "elvinex" });
         Post("expedientes/2024002/renombrar", new { nombre = "Sucesión Pérez" });
         Borrar("expedientes/2024003");
-        Esperar(() => Hay(Judiciales + @"\2024009 Nuevo") && Hay(Judiciales + @"\2024002 Sucesión Pérez") && !Hay(Banco));
-        Assert.Contains("Aviso: QuadeNia: Un proceso ya no está en tu Drive. 1 archivo(s)", Entorno.Log);
+        // El aviso sale justo después de retirar la carpeta.
+        Esperar(() => Hay(Judiciales + @"\2024009 Nuevo") && Hay(Judiciales + @"\2024002 Sucesión Pérez") && !Hay(Banco)
+            && Entorno.Log.Contains("Aviso: QuadeNia: Un proceso ya no está en tu Drive. 1 archivo(s)"));
         Assert.Equal("solo en este equipo", File.ReadAllText(
             Directory.GetFiles(ExpedientesLocales.CarpetaRecuperados, "Apuntes.txt", SearchOption.AllDirectories).Single()));
 
