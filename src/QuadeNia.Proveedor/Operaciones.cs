@@ -14,6 +14,7 @@ public static class Operaciones
 {
     private const int STATUS_UNSUCCESSFUL = unchecked((int)0xC0000001);
     private const int STATUS_ACCESS_DENIED = unchecked((int)0xC0000022);
+    private const int HRESULT_ALREADY_EXISTS = unchecked((int)0x800700B7);
 
     /// <summary>
     /// Carpetas cuyos hijos el proveedor mismo está creando, con los nombres esperados.
@@ -123,7 +124,7 @@ public static class Operaciones
             var hr = CldApi.CfCreatePlaceholders(carpetaAbsoluta, infos,
                 (uint)infos.Length, 0, out var processed);
             // ERROR_ALREADY_EXISTS: los hijos ya eran placeholders.
-            if (hr == unchecked((int)0x800700B7))
+            if (hr == HRESULT_ALREADY_EXISTS)
             {
                 Registro.Info($"CfCreatePlaceholders {carpetaAbsoluta}: ya existían (hechas={processed})");
             }
@@ -131,7 +132,7 @@ public static class Operaciones
             {
                 Registro.Error($"CfCreatePlaceholders {carpetaAbsoluta}: hr=0x{hr:x} hechas={processed}");
             }
-            return hr == 0 || hr == unchecked((int)0x800700B7);
+            return hr == 0 || hr == HRESULT_ALREADY_EXISTS;
         }
         finally
         {
