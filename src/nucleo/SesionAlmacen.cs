@@ -30,6 +30,8 @@ namespace QuadeNia.Nucleo
         private readonly Action<string, string> _escribir;
         private volatile DatosSesion _actual;
         private volatile bool _pendiente;
+        // Tras Borrar, un guardado no obligatorio de lo que aún corre de fondo no vuelve a crear el archivo.
+        private volatile bool _borrada;
         private readonly object _candado = new object();
 
         public SesionAlmacen(string ruta, Action<string, string> escribir = null)
@@ -57,10 +59,13 @@ namespace QuadeNia.Nucleo
                     _escribir(_ruta, JsonSerializer.Serialize(copia));
                     _actual = copia;
                     _pendiente = false;
+                    _borrada = false;
                     return;
                 }
 
                 _actual = copia;
+                if (_borrada)
+                    return;
                 try
                 {
                     _escribir(_ruta, JsonSerializer.Serialize(copia));
@@ -81,6 +86,7 @@ namespace QuadeNia.Nucleo
                 ArchivoSesion.Borrar(_ruta);
                 _actual = new DatosSesion();
                 _pendiente = false;
+                _borrada = true;
             }
         }
 

@@ -29,4 +29,19 @@ public class SesionAlmacenTests
         Assert.Contains("\"CursorCambios\":\"k1\"", Assert.Single(escritos));
         Assert.Contains("\"Correo\":\"c@d\"", escritos[0]);
     }
+
+    /// <summary>Cerrar sesión con un ciclo de Delta en vuelo: su cursor llega después del borrado.</summary>
+    [Fact]
+    public void Borrar_UnGuardadoDeFondoPosteriorNoVuelveACrearElArchivo()
+    {
+        var escritos = new List<string>();
+        var s = new SesionAlmacen(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), (_, json) => escritos.Add(json));
+
+        s.Borrar();
+        s.Cambiar(d => d.CursorCambios = "k1", obligatorio: false);
+        Assert.Empty(escritos);
+
+        s.Cambiar(d => d.Correo = "a@b");
+        Assert.Single(escritos);
+    }
 }
