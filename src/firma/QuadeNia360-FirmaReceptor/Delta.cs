@@ -25,6 +25,8 @@ public sealed class Delta : IDisposable
     /// que se reintentan al siguiente ciclo.</summary>
     private static readonly ConcurrentDictionary<int, DocumentoSync> RefrescosPendientes = new();
     private const int MaxRefrescosPendientes = 200;
+    /// <summary>Carpetas que el servidor borró y que no se pudieron borrar del disco (algo dentro en uso): se reintentan al siguiente ciclo.</summary>
+    private static readonly ConcurrentDictionary<int, CarpetaSync> BorradosCarpetaPendientes = new();
 
     private readonly System.Threading.Timer _timer;
     private int _corriendo, _pendiente;
@@ -240,6 +242,8 @@ public sealed class Delta : IDisposable
             if (doc.Eliminado) await AplicarDocumento(doc);
             else if (rutas.Length > 0) await RefrescarConocido(doc, rutas);
         }
+        foreach (var id in BorradosCarpetaPendientes.Keys)
+            if (BorradosCarpetaPendientes.TryRemove(id, out var carpeta)) AplicarCarpeta(carpeta);
     }
 
 
@@ -334,9 +338,9 @@ public sealed class Delta : IDisposable
             {
                 var abs = Path.Combine(SyncRoot.RutaLocal, rel);
                 PermisosBorrado[rel] = 1;   // va con todo su contenido dentro
-                try { if (Directory.Exists(abs)) Directory.Delete(abs, recursive: true); }
-                catch (Exception ex) { Registro.Error("tombstone carpeta " + rel + ": " + ex.Message); }
-                finally { PermisosBorrado.TryRemove(rel, out _); Arbol.OlvidarCarpeta(rel); }
+                try { if (Directory.Exists(abs)) Directory.Delete(abs, recursive: true); Arbol.OlvidarCarpeta(rel); }
+                catch (Exception ex) { Registro.Error("tombstone carpeta " + rel + ": " + ex.Message); BorradosCarpetaPendientes[carpeta.Id] = carpeta; } // se reintenta al siguiente ciclo
+                finally { PermisosBorrado.TryRemove(rel, out _); }
             }
             return;
         }
