@@ -6,7 +6,7 @@ using System.Text;
 
 namespace Servidor;
 
-/// <summary>La API /api/drive/* que llama el cliente (src/nucleo/ApiCliente.cs), más el almacén que hace de S3.</summary>
+/// <summary>La API /api/drive/* que llama el cliente (src/Nucleo/ApiCliente.cs), más el almacén que hace de S3.</summary>
 public static class Api
 {
     // Tamaños de página: pequeños a propósito para que el cliente recorra páginas con la semilla.
