@@ -1,7 +1,7 @@
 namespace QuadeNia.Nucleo;
 
 /// <summary>
-/// Apartado espejo de carpeta fundadora (§3.13): copia a un directorio de apartado los archivos
+/// Apartado espejo de carpeta fundadora: copia a un directorio de apartado los archivos
 /// POSIBLEMENTE EDITADOS y, en el flujo de carpeta, retira después el nodo vigente.
 /// </summary>
 public static class ApartadoLocal

@@ -7,7 +7,7 @@ using static QuadeNia.Interop.CldApi;
 namespace QuadeNia.Proveedor;
 
 /// <summary>
-/// Manejadores de los callbacks críticos (contratos §1.3-§1.4). FETCH_DATA descarga el documento
+/// Manejadores de los callbacks críticos. FETCH_DATA descarga el documento
 /// y lo transfiere; los NOTIFY_* responden con su ACK permitiendo o vetando la operación.
 /// </summary>
 internal static class Callbacks
@@ -75,7 +75,7 @@ internal static class Callbacks
         var normalizadoAntiguo = Arbol.RelativoAlRoot(info.NormalizedPath);
         var flags = Marshal.ReadInt32(paramsPtr, 8);
         var puntero = Marshal.ReadIntPtr(paramsPtr, 16);
-        var nuevoNormalizado = puntero != IntPtr.Zero ? Marshal.PtrToStringUni(puntero) ?? "" : "";  // §1.3, 16 bytes en x64
+        var nuevoNormalizado = puntero != IntPtr.Zero ? Marshal.PtrToStringUni(puntero) ?? "" : "";  // 16 bytes en x64
         var permitido = (flags & 0x4) != 0;  // CF_CALLBACK_RENAME_FLAG_TARGET_IN_SCOPE
         if (permitido)
         {

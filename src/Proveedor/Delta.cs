@@ -4,12 +4,12 @@ using QuadeNia.Nucleo;
 
 namespace QuadeNia.Proveedor;
 
-/// <summary>Sincronización incremental (DD-016 / DD-018): cada 45 s pregunta los cambios al servidor con el
+/// <summary>Sincronización incremental: cada 45 s pregunta los cambios al servidor con el
 /// cursor guardado y los aplica al árbol local (carpetas, documentos, carpetas compartidas y refrescos
 /// pendientes).</summary>
 public sealed class Delta : IDisposable
 {
-    /// <summary>Rutas con permiso de borrado (DD-018); una ruta autorizada cubre también lo que cuelga de ella.</summary>
+    /// <summary>Rutas con permiso de borrado; una ruta autorizada cubre también lo que cuelga de ella.</summary>
     private static readonly ConcurrentDictionary<string, byte> PermisosBorrado = new(StringComparer.OrdinalIgnoreCase);
     internal static bool TomarPermisoBorrado(string relativo)
     {
@@ -180,7 +180,7 @@ public sealed class Delta : IDisposable
                 RefrescosPendientes.TryRemove(doc.Id, out _);
                 continue;
             }
-            // Una edición local en vuelo o la ventana de supresión tras un guardado: el servidor no pisa (DD-014).
+            // Una edición local en vuelo o la ventana de supresión tras un guardado: el servidor no pisa.
             if (Escrituras.EdicionEnVuelo(ruta) || Escrituras.EnVentanaSupresion(ruta))
             {
                 Registro.Info("refresco pospuesto (trabajo local en vuelo): " + ruta);
@@ -266,7 +266,7 @@ public sealed class Delta : IDisposable
         return null;
     }
 
-    // ---- Carpetas compartidas (DD-047) ----
+    // ---- Carpetas compartidas ----
 
     /// <summary>Última sonda de compartidas.</summary>
     private static DateTime _ultimaSondaRaiz = DateTime.MinValue;
@@ -280,18 +280,18 @@ public sealed class Delta : IDisposable
         _ultimaSondaRaiz = ahora;
         bool? propias;
         try { propias = (await api.Compartidas()).Compartidas.Count > 0; }
-        catch (Exception ex) { Registro.Info("DD-047 v2: la sonda de compartidas no respondió (" + ex.Message + "); la raíz queda como está"); return; }
+        catch (Exception ex) { Registro.Info("la sonda de compartidas no respondió (" + ex.Message + "); la raíz queda como está"); return; }
         var ruta = Path.Combine(SyncRoot.RutaLocal, "3. Carpetas compartidas");
         switch (RaizCompartidas.Decidir(propias, Directory.Exists(ruta)))
         {
             case RaizCompartidas.Accion.Crear:
                 Operaciones.CrearPlaceholders(SyncRoot.RutaLocal, new List<Hijo> { new("3. Carpetas compartidas", true, 0, DateTime.UtcNow, true, null, null) });
-                Registro.Info("DD-047 v2: '3. Carpetas compartidas' creada (el usuario ya tiene carpetas compartidas)");
+                Registro.Info("'3. Carpetas compartidas' creada (el usuario ya tiene carpetas compartidas)");
                 break;
             case RaizCompartidas.Accion.Retirar:
                 if (!RaizCompartidas.PuedeRetirarse(ruta))
                 {
-                    Registro.Error("DD-047 v2: '3. Carpetas compartidas' quedó sin compartidas pero contiene archivos que no puso el Drive; no se toca (revisar a mano)");
+                    Registro.Error("'3. Carpetas compartidas' quedó sin compartidas pero contiene archivos que no puso el Drive; no se toca (revisar a mano)");
                     break;
                 }
                 PermisosBorrado["3. Carpetas compartidas"] = 1;
@@ -301,9 +301,9 @@ public sealed class Delta : IDisposable
                         File.SetAttributes(interno, FileAttributes.Normal);
                     Directory.Delete(ruta, recursive: true);
                     Arbol.OlvidarBajo("3. Carpetas compartidas");
-                    Registro.Info("DD-047 v2: '3. Carpetas compartidas' retirada (el usuario ya no tiene carpetas compartidas)");
+                    Registro.Info("'3. Carpetas compartidas' retirada (el usuario ya no tiene carpetas compartidas)");
                 }
-                catch (Exception ex) { Registro.Error("DD-047 v2: no se pudo retirar '3. Carpetas compartidas': " + ex.Message); }
+                catch (Exception ex) { Registro.Error("no se pudo retirar '3. Carpetas compartidas': " + ex.Message); }
                 finally { PermisosBorrado.TryRemove("3. Carpetas compartidas", out _); }
                 break;
         }
@@ -344,7 +344,7 @@ public sealed class Delta : IDisposable
             }
             return;
         }
-        if (rutas.Length == 0) { CrearSubcarpetaNueva(carpeta); return; }  // DD-045: creada en el Drive
+        if (rutas.Length == 0) { CrearSubcarpetaNueva(carpeta); return; }  // creada en el Drive
         var nombre = Arbol.Sanear(carpeta.Nombre);
         foreach (var rel in rutas)
         {
@@ -405,7 +405,7 @@ public sealed class Delta : IDisposable
         _timer.Dispose();
     }
 
-    /// <summary>Ubicación de la carpeta (DD-025): se compara su sitio en el disco con el del servidor y
+    /// <summary>Ubicación de la carpeta: se compara su sitio en el disco con el del servidor y
     /// se mueve, se reubica o se retira la copia local según el plan de <c>MovimientoCarpeta</c>.</summary>
     private static void UbicarCarpeta(CarpetaSync carpeta)
     {
@@ -425,7 +425,7 @@ public sealed class Delta : IDisposable
                 { Registro.Error($"mover carpeta {rel} → {plan.Destino}: ya existe en el disco; se deja donde está"); continue; }
                 try
                 {
-                    Arbol.ReindexarPrefijo(rel, plan.Destino!);   // primero el índice (DD-025)
+                    Arbol.ReindexarPrefijo(rel, plan.Destino!);   // primero el índice
                     Arbol.IndexarCarpeta(plan.Destino!, carpeta);
                     Directory.Move(rutaAbs, destinoAbs);
                     Registro.Info("Carpeta movida por el servidor: " + rel + " → " + plan.Destino);
@@ -488,7 +488,7 @@ public sealed class Delta : IDisposable
                 if (File.Exists(destinoAbs)) { devueltas.Add(rel); continue; }
                 try
                 {
-                    Arbol.OlvidarDoc(rel);                         // primero la ruta vieja (DD-025)
+                    Arbol.OlvidarDoc(rel);                         // primero la ruta vieja
                     Arbol.IndexarDoc(plan.Destino!, doc);
                     Escrituras.MarcarHidratacion(plan.Destino!);
                     File.Move(abs, destinoAbs);

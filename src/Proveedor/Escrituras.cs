@@ -7,7 +7,7 @@ using Timer = System.Threading.Timer;
 namespace QuadeNia.Proveedor;
 
 /// <summary>
-/// Copy-back del MVP: lo escrito en la sync root se sube al servidor. Temporales de Office ignorados.
+/// Copy-back: lo escrito en la sync root se sube al servidor. Temporales de Office ignorados.
 /// Edición existente → subida de la nueva versión; archivo nuevo → alta (y se convierte en placeholder);
 /// carpeta nueva → alta; renombrado/mudanza de archivo o carpeta → se propaga. Los borrados NO se propagan aún.
 /// </summary>

@@ -102,7 +102,7 @@ public static class SyncRoot
         }
         catch (Exception e)
         {
-            Registro.Error("DD-047 v2: no se pudo reconciliar la raíz al conectar: " + e.Message);
+            Registro.Error("no se pudo reconciliar la raíz al conectar: " + e.Message);
         }
     }
 
@@ -122,18 +122,18 @@ public static class SyncRoot
             }
             if (Directory.Exists(rutaNueva))
             {
-                Registro.Error($"DD-047: '{viejo}' y '{nuevo}' coexisten en la raíz; no se toca nada (revisar a mano)");
+                Registro.Error($"'{viejo}' y '{nuevo}' coexisten en la raíz; no se toca nada (revisar a mano)");
                 continue;
             }
             Arbol.PermitirRenombreRaiz(viejo, nuevo);
             try
             {
                 Directory.Move(rutaVieja, rutaNueva);
-                Registro.Info($"DD-047: carpeta raíz renombrada '{viejo}' → '{nuevo}'");
+                Registro.Info($"carpeta raíz renombrada '{viejo}' → '{nuevo}'");
             }
             catch (Exception e)
             {
-                Registro.Error($"DD-047: no se pudo renombrar '{viejo}' → '{nuevo}': {e.Message}");
+                Registro.Error($"no se pudo renombrar '{viejo}' → '{nuevo}': {e.Message}");
             }
             finally
             {
@@ -151,7 +151,7 @@ public static class SyncRoot
         try { hijos = await Arbol.HijosDe(""); }
         catch (Exception e)
         {
-            Registro.Error("DD-047: no se pudo leer la raíz para completar carpetas: " + e.Message);
+            Registro.Error("no se pudo leer la raíz para completar carpetas: " + e.Message);
             return;
         }
 
@@ -160,7 +160,7 @@ public static class SyncRoot
         if (faltantes.Count == 0) return;
 
         Operaciones.CrearPlaceholders(RutaLocal, faltantes);
-        Registro.Info("DD-047: carpetas raíz creadas: " + string.Join(" | ", faltantes.Select(h => h.Nombre)));
+        Registro.Info("carpetas raíz creadas: " + string.Join(" | ", faltantes.Select(h => h.Nombre)));
     }
 
     public static void Desconectar()
