@@ -42,7 +42,7 @@ public sealed class ArbolListado
     public bool Completo { get; private set; }
 
     /// <summary>
-    /// El servidor no ofrece el listado (<c>GET /sienna-elvinex/documents</c> devuelve 404). No
+    /// El servidor no ofrece el listado (<c>GET api/drive/sync/listado</c> devuelve 404). No
     /// es un fallo: es un servidor que el proveedor conoce y sabe usar de otro modo, de manera
     /// que se trata distinto de la caída o de la sesión que ha caducado.
     /// </summary>
@@ -148,7 +148,7 @@ public sealed class ArbolListado
                 catch (FuenteArbolException fallo) when (fallo.Status == HttpStatusCode.NotFound && llamadas == 0)
                 {
                     // El servidor no ofrece el listado: es lo primero que se pide, así que el
-                    // 404 del endpoint /sienna-elvinex/documents aún no admite falso positivo. El
+                    // 404 del endpoint api/drive/sync/listado aún no admite falso positivo. El
                     // cliente lo reconoce y trabaja con las llamadas por expediente. Los 404 de
                     // una página posterior serían otra cosa y se dejan pasar como fallo.
                     ListadoNoDisponible = true;

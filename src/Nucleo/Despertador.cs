@@ -4,7 +4,7 @@ namespace QuadeNia.Nucleo;
 /// Pregunta al servidor si hay un evento de cambio posterior a la marca de este cliente y
 /// avisa para que se refresque el árbol.
 ///
-/// La forma de hablar es <c>GET /sienna-elvinex/documents-events/wait?since={n}</c>. La
+/// La forma de hablar es <c>GET api/drive/sync/esperar?desde={n}</c>. La
 /// respuesta trae la marca alcanzada, si hay que despertar y el motivo:
 /// <list type="bullet">
 /// <item>Si hay cambios, se avisa y se avanza la marca.</item>

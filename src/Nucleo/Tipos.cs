@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace QuadeNia.Nucleo;
 
 /// <summary>
-/// Respuesta del listado del árbol (<c>List Documents Tree.md</c>). El listado se sirve
+/// Respuesta del listado del árbol. El listado se sirve
 /// partido en páginas: <c>hayMas</c> indica que queda respuesta.
 /// </summary>
 public sealed class RespuestaArbol

@@ -248,7 +248,7 @@ public sealed class Delta : IDisposable
 
 
     /// <summary>Carpeta local a la que pertenece un documento. Sin carpeta ni radicado cae a
-    /// Mis documentos; con radicado cae a la carpeta del caso en el sistema (Reclamación o FÍDEL).
+    /// Mis documentos; con radicado cae a la carpeta del caso en el sistema (Reclamación o Elvinex).
     /// null = la carpeta aún no está en el disco.</summary>
     private static string? CarpetaLocalDe(DocumentoSync doc)
     {

@@ -1,7 +1,7 @@
 namespace QuadeNia.Proveedor;
 
 /// <summary>
-/// Bitácora de texto para depurar en campo. Escribe en %LOCALAPPDATA%\FidelDrive\quadenia.log.
+/// Bitácora de texto para depurar en campo. Escribe en %LOCALAPPDATA%\QuadeNia\quadenia.log.
 /// </summary>
 public static class Registro
 {

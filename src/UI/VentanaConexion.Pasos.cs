@@ -122,7 +122,7 @@ public sealed partial class VentanaConexion
         {
             string despacho = _despacho.Caja.Text.Trim().ToLowerInvariant();
             if (despacho.Length == 0) return;
-            Process.Start(new ProcessStartInfo { FileName = $"https://{despacho}.plataforma.example/mi-perfil?desde=drive", UseShellExecute = true });
+            Process.Start(new ProcessStartInfo { FileName = $"https://{despacho}.{Sesion.DominioBase}/mi-perfil?desde=drive", UseShellExecute = true });
         };
         _paso2.Controls.AddRange(new Control[] { sombrero, _pill, titulo, ayuda, lbCorreo, _correo, lbClave, _clave, _error, _conectarBtn, atras, generar, ruta });
     }

@@ -25,7 +25,7 @@ public sealed partial class VentanaConexion : Form
 
     private readonly Panel _paso1 = new(), _paso2 = new(), _paso3 = new();
     private readonly int[] _altos = new int[3];     // alto de cada paso, ya medido
-    private readonly CampoTexto _despacho = new("\uE825", "midespacho", ".plataforma.example", false);
+    private readonly CampoTexto _despacho = new("\uE825", "midespacho", "." + Sesion.DominioBase, false);
     private readonly CampoTexto _correo = new("\uE715", "tu@email.com", null, false);
     private readonly CampoTexto _clave = new("\uE72E", "fd-xxxxx-xxxxx-xxxxx-xxxxx", null, true);
     private readonly BotonDegradado _continuar = new("Continuar") { Enabled = false }, _conectarBtn = new("Conectar") { Enabled = false };

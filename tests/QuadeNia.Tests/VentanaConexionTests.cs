@@ -23,7 +23,7 @@ public class VentanaConexionTests
         Assert.Contains("TU DESPACHO EN UN SOLO LUGAR", textos);
         Assert.Single(Ui.Todos(paso1).OfType<ParrafoJustificado>(), p => p.Height > 0 && p.Text.StartsWith("Bienvenido a QuadeNia"));
         var despacho = Ui.Campo<CampoTexto>(ventana, "_despacho");
-        Assert.Contains(".plataforma.example", Ui.Todos(despacho).Select(c => c.Text));
+        Assert.Contains("." + Sesion.DominioBase, Ui.Todos(despacho).Select(c => c.Text));
 
         var continuar = Ui.Campo<BotonDegradado>(ventana, "_continuar");
         Assert.False(continuar.Enabled);
