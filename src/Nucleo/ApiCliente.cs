@@ -245,7 +245,7 @@ public sealed class ApiCliente : IFuenteArbol
         if (radicado is { } r) cuerpo["radicado"] = r; else cuerpo["carpeta"] = "usuario";
         var req = Req(HttpMethod.Post, "api/drive/sync/subir/iniciar", JsonContent(cuerpo));
         JsonElement raiz = await JsonConRechazo(req, ct);
-        bool multipart = raiz.TryGetProperty("yaConfirmada", out var yc) && yc.ValueKind == JsonValueKind.True;
+        bool yaConfirmada = raiz.TryGetProperty("yaConfirmada", out var yc) && yc.ValueKind == JsonValueKind.True;
         int? docId = raiz.TryGetProperty("documento", out var d) && d.ValueKind == JsonValueKind.Object
             && d.TryGetProperty("id", out var did) ? did.GetInt32() : null;
         Dictionary<string, string> headers = null;
@@ -255,7 +255,7 @@ public sealed class ApiCliente : IFuenteArbol
             foreach (var kv in h.EnumerateObject()) headers[kv.Name] = kv.Value.GetString() ?? "";
         }
         int? subidaId = raiz.TryGetProperty("subidaId", out var s) ? s.GetInt32() : null;
-        return new SubidaIniciada(subidaId, raiz.TryGetProperty("url", out var u) ? u.GetString() : null, headers, multipart, docId);
+        return new SubidaIniciada(subidaId, raiz.TryGetProperty("url", out var u) ? u.GetString() : null, headers, yaConfirmada, docId);
     }
 
 

@@ -72,7 +72,7 @@ internal static class Callbacks
     public static void NotifyRename(nint infoPtr, nint paramsPtr)
     {
         var info = Marshal.PtrToStructure<CF_CALLBACK_INFO>(infoPtr);
-        var normalizadoAntiguo = Arbol.RelativoAlRoot(info.NormalizedPath);
+        var relativoAntiguo = Arbol.RelativoAlRoot(info.NormalizedPath);
         var flags = Marshal.ReadInt32(paramsPtr, 8);
         var puntero = Marshal.ReadIntPtr(paramsPtr, 16);
         var nuevoNormalizado = puntero != IntPtr.Zero ? Marshal.PtrToStringUni(puntero) ?? "" : "";  // 16 bytes en x64
@@ -80,25 +80,25 @@ internal static class Callbacks
         if (permitido)
         {
             var nuevoRelativo = Arbol.RelativoAlRoot(nuevoNormalizado);
-            if (Arbol.EsRenombreRaizAutorizado(normalizadoAntiguo, nuevoRelativo))
+            if (Arbol.EsRenombreRaizAutorizado(relativoAntiguo, nuevoRelativo))
             {
                 Operaciones.ResponderAck(in info, CF_OPERATION_TYPE.ACK_RENAME, true);
                 return;
             }
-            permitido = !Arbol.EsZonaVetada(normalizadoAntiguo)
+            permitido = !Arbol.EsZonaVetada(relativoAntiguo)
                 && !Arbol.EsZonaVetada(nuevoRelativo)
-                && Arbol.EsAreaEscribible(normalizadoAntiguo)
+                && Arbol.EsAreaEscribible(relativoAntiguo)
                 && Arbol.EsAreaEscribible(nuevoRelativo)
-                && Arbol.MismoContenedor(normalizadoAntiguo, nuevoRelativo);
+                && Arbol.MismoContenedor(relativoAntiguo, nuevoRelativo);
             if (permitido)
             {
                 // Movimiento autorizado dentro del mismo contenedor: se registra para el backend.
-                Escrituras.Actual?.RegistrarMovimiento(normalizadoAntiguo, nuevoRelativo);
+                Escrituras.Actual?.RegistrarMovimiento(relativoAntiguo, nuevoRelativo);
             }
         }
         if (!permitido)
         {
-            Registro.Info($"NOTIFY_RENAME vetado: '{normalizadoAntiguo}'");
+            Registro.Info($"NOTIFY_RENAME vetado: '{relativoAntiguo}'");
         }
         Operaciones.ResponderAck(in info, CF_OPERATION_TYPE.ACK_RENAME, permitido);
     }

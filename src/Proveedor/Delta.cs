@@ -259,9 +259,9 @@ public sealed class Delta : IDisposable
         {
             var carpetaSistema = Path.Combine(SyncRoot.RutaLocal, Sistemas.NombreCarpeta(s));
             if (!Directory.Exists(carpetaSistema)) continue;
-            var cooperacion = Directory.EnumerateDirectories(carpetaSistema, $"{r} *").FirstOrDefault();
-            if (cooperacion is not null)
-                return Path.Combine(cooperacion, Secciones.NombreCarpeta(doc.Seccion ?? "documentos"));
+            var carpetaExpediente = Directory.EnumerateDirectories(carpetaSistema, $"{r} *").FirstOrDefault();
+            if (carpetaExpediente is not null)
+                return Path.Combine(carpetaExpediente, Secciones.NombreCarpeta(doc.Seccion ?? "documentos"));
         }
         return null;
     }
@@ -278,11 +278,11 @@ public sealed class Delta : IDisposable
         var ahora = DateTime.UtcNow;
         if (!forzar && !RaizCompartidas.TocaSondear(_ultimaSondaRaiz, ahora)) return;
         _ultimaSondaRaiz = ahora;
-        bool? propias;
-        try { propias = (await api.Compartidas()).Compartidas.Count > 0; }
+        bool? hayCompartidas;
+        try { hayCompartidas = (await api.Compartidas()).Compartidas.Count > 0; }
         catch (Exception ex) { Registro.Info("la sonda de compartidas no respondió (" + ex.Message + "); la raíz queda como está"); return; }
         var ruta = Path.Combine(SyncRoot.RutaLocal, "3. Carpetas compartidas");
-        switch (RaizCompartidas.Decidir(propias, Directory.Exists(ruta)))
+        switch (RaizCompartidas.Decidir(hayCompartidas, Directory.Exists(ruta)))
         {
             case RaizCompartidas.Accion.Crear:
                 Operaciones.CrearPlaceholders(SyncRoot.RutaLocal, new List<Hijo> { new("3. Carpetas compartidas", true, 0, DateTime.UtcNow, true, null, null) });

@@ -56,22 +56,22 @@ public static class ExpedientesLocales
                 Registro.Error($"Expedientes '{nombreSistema}': no se pudo leer la carpeta del sistema: {ex.Message}");
                 continue;
             }
-            var plan = await ReconciliadorExpedientes.PlanearConLista(
+            var planYLista = await ReconciliadorExpedientes.PlanearConLista(
                 nombreSistema, locales, () => api.ArbolCompleto(sistema.Value), Arbol.Sanear,
                 Guarda, ahora, mensaje => Registro.Error(mensaje));
-            if (plan is not (var lista, var expedientesCompletos)) continue;
-            if (lista.BajasDiferidas > 0)
-                Registro.Info($"Expedientes '{nombreSistema}': {lista.BajasDiferidas} bajas diferidas hasta confirmarlas con otra lista (guarda de bajas masivas)");
-            var (creadas, renombradas, retiradas, aplicado) = Aplicar(carpetaSistema, sistema.Value, lista);
+            if (planYLista is not (var plan, var expedientesCompletos)) continue;
+            if (plan.BajasDiferidas > 0)
+                Registro.Info($"Expedientes '{nombreSistema}': {plan.BajasDiferidas} bajas diferidas hasta confirmarlas con otra lista (guarda de bajas masivas)");
+            var (creadas, renombradas, retiradas, aplicado) = Aplicar(carpetaSistema, sistema.Value, plan);
             long? desdeDespertar = (creadas > 0 && despertadoEn is { } d) ? (long)(DateTime.UtcNow - d).TotalMilliseconds : null;
-            InformeReconciliacion.Sumar(creadas, retiradas, renombradas, lista.BajasDiferidas, desdeDespertar);
+            InformeReconciliacion.Sumar(creadas, retiradas, renombradas, plan.BajasDiferidas, desdeDespertar);
             if (creadas + renombradas + retiradas > 0)
             {
                 var trasDespertar = desdeDespertar is { } ms
                     ? $" ({ms} ms desde el despertar)" : "";
                 Registro.Info($"Expedientes '{nombreSistema}': {creadas} agregados, {renombradas} renombrados, {retiradas} retirados{trasDespertar}");
             }
-            if (aplicado && lista.BajasDiferidas == 0) // La huella guardada es la del lote aplicado entero, no la del diferido
+            if (aplicado && plan.BajasDiferidas == 0) // La huella guardada es la del lote aplicado entero, no la del diferido
                 Sesion.GuardarHuellaExpedientes(nombreSistema, HuellaExpedientes.De(expedientesCompletos));
         }
     }
@@ -108,29 +108,29 @@ public static class ExpedientesLocales
         foreach (var (local, exp) in plan.Renombres)
         {
             var nombreEsperado = ReconciliadorExpedientes.NombreCarpeta(exp, Arbol.Sanear);
-            var rela = nombreSistema + "\\" + local.Nombre;
-            var relb = nombreSistema + "\\" + nombreEsperado;
-            var absb = Path.Combine(SyncRoot.RutaLocal, relb);
-            if (Directory.Exists(absb) && !string.Equals(local.Nombre, nombreEsperado, StringComparison.OrdinalIgnoreCase))
+            var relVieja = nombreSistema + "\\" + local.Nombre;
+            var relNueva = nombreSistema + "\\" + nombreEsperado;
+            var absNueva = Path.Combine(SyncRoot.RutaLocal, relNueva);
+            if (Directory.Exists(absNueva) && !string.Equals(local.Nombre, nombreEsperado, StringComparison.OrdinalIgnoreCase))
             {
                 todoAplicado = false;
-                Registro.Error($"Expedientes: no se renombra '{rela}': ya existe '{relb}' (revisar a mano)");
+                Registro.Error($"Expedientes: no se renombra '{relVieja}': ya existe '{relNueva}' (revisar a mano)");
                 continue;
             }
-            Arbol.PermitirRenombrePropio(rela, relb);
+            Arbol.PermitirRenombrePropio(relVieja, relNueva);
             try
             {
-                Arbol.ReindexarPrefijo(rela, relb);
-                Directory.Move(Path.Combine(SyncRoot.RutaLocal, rela), absb);
+                Arbol.ReindexarPrefijo(relVieja, relNueva);
+                Directory.Move(Path.Combine(SyncRoot.RutaLocal, relVieja), absNueva);
                 renombradas++;
             }
             catch (Exception ex)
             {
-                Arbol.ReindexarPrefijo(relb, rela); // volver si el rename no se hizo
+                Arbol.ReindexarPrefijo(relNueva, relVieja); // volver si el rename no se hizo
                 todoAplicado = false;
-                Registro.Error($"Expedientes: no se pudo renombrar '{rela}' (se reintenta): {ex.Message}");
+                Registro.Error($"Expedientes: no se pudo renombrar '{relVieja}' (se reintenta): {ex.Message}");
             }
-            finally { Arbol.RetirarPermisoRenombrePropio(rela); }
+            finally { Arbol.RetirarPermisoRenombrePropio(relVieja); }
         }
         var retiradas = 0;
         foreach (var baja in plan.Bajas)

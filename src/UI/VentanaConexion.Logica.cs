@@ -42,9 +42,9 @@ public sealed partial class VentanaConexion
             _conectarBtn.Ocupado = false;
             _error.Text = "  Otro programa tenía ocupado el archivo de QuadeNia. Vuelve a intentarlo en unos segundos.";
         }
-        catch (Exception api)
+        catch (Exception ex)
         {
-            Registro.Error("Asistente: " + api.Message);
+            Registro.Error("Asistente: " + ex.Message);
             Sesion.BorrarClave();
             _conectarBtn.Ocupado = false;
             _error.Text = "\uE7BA  No se pudo conectar. Revisa el despacho, el correo y la clave.";
