@@ -172,7 +172,7 @@ public sealed class Delta : IDisposable
             var abs = Path.Combine(SyncRoot.RutaLocal, ruta);
             if (!File.Exists(abs)) continue;
             // Offline | RECALL_ON_DATA_ACCESS: placeholder sin hidratar.
-            var plena = (File.GetAttributes(abs) & (FileAttributes.Offline | (FileAttributes)0x400000)) == 0;
+            var plena = (File.GetAttributes(abs) & (FileAttributes.Offline | Escrituras.RecallEnAcceso)) == 0;
             var conocido = Arbol.DocumentoDeRuta(ruta);
             if (!plena || conocido is not null && !EsMasNuevo(doc, conocido))
             {

@@ -17,7 +17,7 @@ public sealed class Escrituras : IDisposable
     static readonly TimeSpan Quietud = TimeSpan.FromSeconds(2.5);
 
     /// <summary>Atributo de placeholder sin contenido local (se trae del servidor al abrirlo).</summary>
-    private const FileAttributes RecallEnAcceso = (FileAttributes)0x00400000;
+    internal const FileAttributes RecallEnAcceso = (FileAttributes)0x00400000;
 
     // Supresión de falsos positivos del watcher: rutas recién hidratadas desde el servidor (ya coinciden,
     // no hay nada que propagar).

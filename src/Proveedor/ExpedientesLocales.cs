@@ -28,7 +28,7 @@ public static class ExpedientesLocales
     /// </param>
     public static async Task Reconciliar(ApiCliente api, HuellasExpedientesSync? servidor, DateTime? despertadoEn = null, Action<DateTime?>? volverAPedir = null)
     {
-        if (servidor is null || servidor.Algoritmo != 1) return; // servidor sin marca de cambios: por llegada
+        if (servidor is null || servidor.Algoritmo != HuellaExpedientes.Algoritmo) return; // servidor sin marca de cambios: por llegada
         foreach (var (nombreSistema, huella) in servidor.Huellas)
         {
             var sistema = nombreSistema switch

@@ -92,10 +92,10 @@ public static class Operaciones
             // marcador estable de la carpeta.
             var identidad = h.Documento?.Id.ToString() ?? $"carp:{h.Carpeta?.Id ?? 0}";
             var identidadPtr = Marshal.StringToHGlobalUni(identidad);
-            var atributos = (uint)(h.EsCarpeta ? 0x10 : 0x80); // DIRECTORY : NORMAL
+            var atributos = h.EsCarpeta ? FILE_ATTRIBUTE_DIRECTORY : FILE_ATTRIBUTE_NORMAL;
             if (h.SoloLectura && !h.EsCarpeta)
             {
-                atributos |= 0x1; // READONLY
+                atributos |= FILE_ATTRIBUTE_READONLY;
             }
             var ft = h.Modificado.ToFileTimeUtc();
             return new CF_PLACEHOLDER_CREATE_INFO

@@ -38,7 +38,7 @@ public sealed partial class VentanaConexion
         _continuar.Location = new Point(Margen, y);
         _continuar.Width = AnchoUtil;
         y += 58;
-        Label nota = Etiqueta("Paso 1 de 2 · El despacho es el subdominio con el que entras a Elvinex 360.", 11, Margen);
+        Label nota = Etiqueta("Paso 1 de 2 · El despacho es el subdominio con el que entras a Elvinex 360.", 11, 40);
         nota.AutoSize = false;
         nota.Size = new Size(AnchoUtil, 16);
         nota.TextAlign = ContentAlignment.MiddleCenter;
