@@ -41,7 +41,7 @@ public sealed class Delta : IDisposable
         _timer = new System.Threading.Timer(_ => Tick(), null, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(45));
     }
 
-    /// <summary>Sondeo inmediato disparado por el canal SSE. <paramref name="despertadoEn"/> es cuándo
+    /// <summary>Sondeo inmediato disparado por el canal del despertador (long-poll). <paramref name="despertadoEn"/> es cuándo
     /// despertó el canal.</summary>
     public void TickYa(DateTime despertadoEn)
     {
