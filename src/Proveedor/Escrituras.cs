@@ -168,7 +168,7 @@ public sealed class Escrituras : IDisposable
             var tamanoEd = new FileInfo(abs).Length;
             if (tamanoEd == 0) return;                                                 // placeholder recién creado, todavía sin datos reales.
 
-            // Subida directa (multipart); si el endpoint no existe se usa la ruta con base64.
+            // Subida directa (multipart); si el endpoint no existe se usa la ruta con el binario en el cuerpo.
             try { await api.SubirEdicionDirecta(existente.Id, abs, existente.MimeType); }
             catch (ApiRechazoException ex) when (ex.Status == HttpStatusCode.NotFound && ex.Codigo is null)
             {
@@ -236,7 +236,7 @@ public sealed class Escrituras : IDisposable
         int id;
         try
         {
-            // Subida directa (multipart); si el endpoint no existe se usa la ruta con base64.
+            // Subida directa (multipart); si el endpoint no existe se usa la ruta con el binario en el cuerpo.
             id = await api.SubirNuevoDirecto(nombre, radicado, abs, null);
         }
         catch (ApiRechazoException ex) when (ex.Status == HttpStatusCode.NotFound && ex.Codigo is null)
